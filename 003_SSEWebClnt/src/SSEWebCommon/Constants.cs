@@ -1,0 +1,21 @@
+namespace SSEWebCommon
+{
+    public class Constants
+    {
+        public Constants()
+        {
+
+        }
+
+        public enum RensposeCode
+        {
+            Success = 0,
+            InvalidRequest,
+            UserAlreadyExists,
+            UnexpectedError,
+            FailedToConnect,
+            InvalidLoginInfo,
+            BadNuanceKey
+        }
+    }
+}
