@@ -12,7 +12,7 @@ namespace DBUtils
 {
     public class DBUtils
     {
-        private Utilities.DBManager DBM;
+        private DBManager DBM;
 
         public DBUtils()
         {
@@ -21,7 +21,7 @@ namespace DBUtils
 
         public DBUtils(string dbPath)
         {
-            DBM = new Utilities.DBManager(dbPath);        
+            DBM = new DBManager(dbPath);        
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
             return RetrieveDevices(ids);
         }
@@ -142,7 +142,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
             return StoreDevices(data);
         }
@@ -232,7 +232,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
             return RetrieveProfiles(ids);
         }
@@ -329,7 +329,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
             return StoreProfiles(data);
         }
@@ -408,7 +408,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
             return RetrieveMasterProfiles(ids);
         }
@@ -498,7 +498,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
             return StoreMasterProfiles(data);
         }
@@ -565,7 +565,7 @@ namespace DBUtils
         }
 
 
-        private void writeDeviceTable(XmlWriter w, string name, Utilities.DBManager dbm, Guid DEVID)
+        private void writeDeviceTable(XmlWriter w, string name, DBManager dbm, Guid DEVID)
         {
             w.WriteStartElement("tbl");
 
@@ -583,7 +583,7 @@ namespace DBUtils
             w.WriteEndElement();
         }
 
-        private void writeProfileTable(XmlWriter w, string name, Utilities.DBManager dbm, Guid PROID)
+        private void writeProfileTable(XmlWriter w, string name, DBManager dbm, Guid PROID)
         {
             w.WriteStartElement("tbl");
 
@@ -601,7 +601,7 @@ namespace DBUtils
             w.WriteEndElement();
         }
 
-        private void writeMasterProfileTable(XmlWriter w, string name, Utilities.DBManager dbm, Guid MPID)
+        private void writeMasterProfileTable(XmlWriter w, string name, DBManager dbm, Guid MPID)
         {
             w.WriteStartElement("tbl");
 
@@ -782,7 +782,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
             
             var ret = new List<ItemVersion>();
@@ -809,7 +809,7 @@ namespace DBUtils
         /// </summary>
         public static List<ItemVersion> GetDeviceVersions(string dbPath)
         {
-            var DBM = new Utilities.DBManager(dbPath);
+            var DBM = new DBManager(dbPath);
 
             var ret = new List<ItemVersion>();
 
@@ -837,7 +837,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
             var ret = new List<ItemVersion>();
             
@@ -858,7 +858,7 @@ namespace DBUtils
 
         public static List<ItemVersion> GetProfileVersions(string dbPath)
         {
-            var DBM = new Utilities.DBManager(dbPath);
+            var DBM = new DBManager(dbPath);
             var ret = new List<ItemVersion>();
 
             var drd = DBM.ExecuteReader(@"
@@ -880,7 +880,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
             var ret = new List<ItemVersion>();
             
@@ -900,7 +900,7 @@ namespace DBUtils
 
         public static List<ItemVersion> GetMasterProfileVersions(string dbPath)
         {
-            var DBM = new Utilities.DBManager(dbPath);
+            var DBM = new DBManager(dbPath);
 
             var ret = new List<ItemVersion>();
 
@@ -922,7 +922,7 @@ namespace DBUtils
         {
             if (DBM == null)
             {
-                DBM = new Utilities.DBManager(dbPath);
+                DBM = new DBManager(dbPath);
             }
 
             return DBM.DBVersion;
@@ -930,7 +930,7 @@ namespace DBUtils
 
         public static int GetDBVersion(string dbPath)
         {
-            var DBM = new Utilities.DBManager(dbPath);
+            var DBM = new DBManager(dbPath);
             return DBM.DBVersion;
         }
 
@@ -957,15 +957,15 @@ namespace DBUtils
             {
                 switch (iv.Item)
                 {
-                    case Utilities.ItemVersion.ItemType.Driver:
+                    case ItemVersion.ItemType.Driver:
                         // Dictionary.Add throws on a repeated id, which would stop the whole
                         // update before anything is written.
                         deviceVersions.Add(iv.Id, iv.Version);
                         break;
-                    case Utilities.ItemVersion.ItemType.Profile:
+                    case ItemVersion.ItemType.Profile:
                         profileVersions.Add(iv.Id, iv.Version);
                         break;
-                    case Utilities.ItemVersion.ItemType.MasterProfile:
+                    case ItemVersion.ItemType.MasterProfile:
                         masterProfileVersions.Add(iv.Id, iv.Version);
                         break;
                 }
@@ -1006,13 +1006,13 @@ namespace DBUtils
             {
                 switch (iv.Item)
                 {
-                    case Utilities.ItemVersion.ItemType.Driver:
+                    case ItemVersion.ItemType.Driver:
                         deviceIDs.Add(iv.Id, iv.Version);
                         break;
-                    case Utilities.ItemVersion.ItemType.Profile:
+                    case ItemVersion.ItemType.Profile:
                         profileIDs.Add(iv.Id, iv.Version);
                         break;
-                    case Utilities.ItemVersion.ItemType.MasterProfile:
+                    case ItemVersion.ItemType.MasterProfile:
                         masterProfileIDs.Add(iv.Id, iv.Version);
                         break;
                 }
