@@ -580,7 +580,7 @@ namespace IxreRia.CommunicationsManager
             return executionEngine.GetD3HeadsetVersion();
         }
 
-        public bool IsSiberiaFrostConnected { get { return executionEngine.ConnectedHeadsetType == BusDriverWrapper.HeadsetTypeEnum.SiberiaFrostHeadset; } }
+        public bool IsSiberiaFrostConnected { get { return executionEngine.ConnectedHeadsetType == BusDriverWrapper.HeadsetTypeEnum.SiberiaFrost; } }
 #endregion
 
         #region events

@@ -5,6 +5,7 @@ using CommunicationsManager;
 using DriverCommunication;
 using ISSPlugin;
 using Utilities;
+using ActionMemmory = DriverCommunication.ActionMemmory;
 
 namespace IxreRia.CommunicationsManager
 {
