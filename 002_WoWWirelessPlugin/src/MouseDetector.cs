@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using ISSPlugin;
-using Interfaces;
 using PluginAbstract;
 using Utilities;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using ISSPlugin;
-using Interfaces;
 using PluginAbstract;
 using Localization;
 using Utilities;

@@ -3,7 +3,7 @@ using ISSPlugin;
 using PluginAbstract;
 
 
-namespace AlmeRia
+namespace KKMousePlugin
 {
     /// <summary>
     /// Plugin for a single mouse model, identified to the host by the fixed driver ID below.
@@ -85,14 +85,14 @@ namespace AlmeRia
             // so the device still receives a full set of values.
             if (mouseSettings == null)
             {
-                mouseSettings = new MousePluginSettings();
+                mouseSettings = new MousePluginSettings(DeviceID.IndexOf("pid_137a", System.StringComparison.InvariantCultureIgnoreCase) >= 0);
             }
             try
             {
                 // wrapper is only assigned by GetDriverWrapper; until that has run and returned
                 // non-null, this call throws and the catch below logs it, so the profile is not
                 // applied.
-                wrapper.TORREVOSetParams(DriverHWID,
+                wrapper.KKSetParams(DriverHWID,
                                          mouseSettings.CpiLed1, mouseSettings.CpiLed2,
                                          mouseSettings.CpiIntensity1, mouseSettings.CpiIntensity2,
                                          mouseSettings.PollingRate);
