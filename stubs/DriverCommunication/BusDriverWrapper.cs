@@ -612,6 +612,16 @@ namespace DriverCommunication
             Remember("MSIGT72SetParams", layers);
         }
 
+        public void GEMonoSetParams(Dictionary<uint, List<int>> layers)
+        {
+            Remember("GEMonoSetParams", layers);
+        }
+
+        public void FreeSetParams(bool sseMode, int leftJoystickType, bool leftJoystickAutoCorners, int leftDeadZone, double leftSpeedMin, double leftSpeedMax, bool leftYInvert, int leftAccelerationMode, int rightJoystickType, bool rightJoystickAutoCorners, int rightDeadZone, double rightSpeedMin, double rightSpeedMax, bool rightYInvert, int rightAccelerationMode)
+        {
+            Remember("FreeSetParams", sseMode, leftJoystickType, leftJoystickAutoCorners, leftDeadZone, leftSpeedMin, leftSpeedMax, leftYInvert, leftAccelerationMode, rightJoystickType, rightJoystickAutoCorners, rightDeadZone, rightSpeedMin, rightSpeedMax, rightYInvert, rightAccelerationMode);
+        }
+
         public void FreeSetSSEMode(bool sseMode)
         {
             Remember("FreeSetSSEMode", sseMode);

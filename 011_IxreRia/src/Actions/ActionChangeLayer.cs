@@ -1,4 +1,3 @@
-using IxreRia.Metadata;
 using System;
 using System.IO;
 using System.Runtime.Serialization;

@@ -1,5 +1,4 @@
 using ICSharpCode.SharpZipLib.GZip;
-using IxreRia.Metadata;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using ICSharpCode.SharpZipLib.GZip;
 using Localization;
-using IxreRia.Metadata;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -11,6 +11,7 @@ using IxreRia.CommunicationsManager;
 using IxreRia.CoverFlasher;
 using IxreRia.FirmwareFlasher;
 using IxreRia.MivoVex;
+using IxreRia.PluginsEngine;
 using IxreRia.Utils;
 using Utilities;
 

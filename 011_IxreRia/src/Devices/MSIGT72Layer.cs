@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Xml.Serialization;
-using ISSPlugin.Interfaces;
 using System.Drawing;
 using Utilities;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Devices;
 using System.Windows;
 using Point = System.Windows.Point;
 

@@ -210,7 +210,7 @@ namespace IxreRia.DownloaderDB
 
 		private static string GetCurrentDBFileName()
 		{
-			return DBManager.getWritableDatabaseFileAuto();
+			return DBUtils.DBManager.getWritableDatabaseFileAuto();
 		}
 
 		private static bool ReadUpdate(string updateFrom, out byte[] updateContentsDevices, out byte[] updateContentsProfiles, out byte[] updateContentsMasterProfiles)
@@ -406,11 +406,11 @@ namespace IxreRia.DownloaderDB
 			{
 				typeID = "P";
 			}
-			else if (item.Item == ItemVersion.ItemType.Device)
+			else if (item.Item == ItemVersion.ItemType.Driver)
 			{
 				typeID = "D";
 			}
-			else if (item.Item == ItemVersion.ItemType.MasteProfile)
+			else if (item.Item == ItemVersion.ItemType.MasterProfile)
 			{
 				typeID = "M";
 			}

@@ -308,14 +308,14 @@ namespace IxreRia.FirmwareFlasher
 				CheckIfUpgradeFailed();
 
 				// After reconnecting, V1 boards have all macros cleared.
-				bm.RunAction(delegate (string hardwareID, uint deviceID)
+				bm.RunAction(delegate (string hardwareID, uint currentDeviceID)
 				{
 					DeviceHID hid = new DeviceHID(hardwareID);
 					// Is device Sides?
 					if (BusDriverWrapper.DeviceIsZboardV1(hid))
 					{
 						// Yes, it is, so clear all macros that may be left becaused of the bug
-						bm.ClearAllMacros(deviceID);
+						bm.ClearAllMacros(currentDeviceID);
 					}
 				});
 			}

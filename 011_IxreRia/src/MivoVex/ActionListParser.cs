@@ -9,8 +9,6 @@ using System.Runtime.Serialization.Json;
 using System.IO;
 using ISSPlugin;
 using Utilities;
-using IxreRia.Delegates;
-using IxreRia.DelegateArgs;
 
 namespace IxreRia.MivoVex
 {

@@ -1,7 +1,5 @@
 using System;
-using ISS.Localization;
 using IxreRia.Actions;
-using IxreRia.BLManager.ActionFactory;
 using IxreRia.BLManager.Entities;
 using IxreRia.Devices;
 using IxreRia.Utils;
