@@ -56,6 +56,14 @@ namespace DriverCommunication
             AddStep(ActionStepKind.Delay, false, miliseconds);
         }
 
+        /// <summary>
+        /// A step that switches the LED numbered led on or off.
+        /// </summary>
+        public void ActionListAddLed(ulong led, bool state)
+        {
+            AddStep(ActionStepKind.Led, false, led, state);
+        }
+
         /// <param name="axis">1 for X, 2 for Y.</param>
         public void ActionListAddMouseMovment(uint axis, double delta, bool executeWithNext)
         {
@@ -79,8 +87,9 @@ namespace DriverCommunication
 
         /// <summary>
         /// Carries out a list: each step is added to ExecutedSteps in order, as "Press 7:4",
-        /// "Release 7:4", "Event 12", "Repeat", "Special 1:2:3", "Delay 50" or "MouseMove 1:-5";
-        /// an event step also raises OnExternalAction with its id. An unknown id does nothing.
+        /// "Release 7:4", "Event 12", "Repeat", "Special 1:2:3", "Delay 50", "MouseMove 1:-5" or
+        /// "Led 3:True"; an event step also raises OnExternalAction with its id. An unknown id does
+        /// nothing.
         /// </summary>
         public void ActionListExecute(uint id)
         {
@@ -332,7 +341,8 @@ namespace DriverCommunication
             Repeat,
             Special,
             Delay,
-            MouseMove
+            MouseMove,
+            Led
         }
 
         private class ActionStep

@@ -10,13 +10,15 @@ namespace IxreRia.Actions
     {
         [DataMember]
         private uint layerTo;
-        public uint LayerTo { get { return layerTo; } }
+        public uint LayerTo { get { return layerTo; } set { layerTo = value; } }
 
-        private readonly uint ledsOn;
-        public uint LedsOn { get { return ledsOn; } }
+        [DataMember]
+        private uint ledsOn;
+        public uint LedsOn { get { return ledsOn; } set { ledsOn = value; } }
 
-        private readonly uint ledsOff;
-        public uint LedsOff { get { return ledsOff; } }
+        [DataMember]
+        private uint ledsOff;
+        public uint LedsOff { get { return ledsOff; } set { ledsOff = value; } }
 
         public bool ChangeLeds
         {
@@ -28,6 +30,8 @@ namespace IxreRia.Actions
                 return false;
             }
         }
+
+        public ActionChangeLayer() : this(0) { }
 
         public ActionChangeLayer(uint layerTo) : this(layerTo, 0, 0) { }
 

@@ -37,14 +37,20 @@ namespace IxreRia.Actions
             MyType = ActionType.ActionLed;
         }
 
+        public SetLedAction() : this(false, 0)
+        {
+        }
+
         public bool State
         {
             get { return state; }
+            set { state = value; }
         }
 
         public ulong Led
         {
             get { return led; }
+            set { led = value; }
         }
 
         public override bool IsActionValid()

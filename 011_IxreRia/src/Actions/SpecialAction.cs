@@ -75,6 +75,7 @@ namespace IxreRia.Actions
         public uint SpecialHidID
         {
             get { return specialHidID; }
+            set { specialHidID = value; }
         }
 
         /// <summary>

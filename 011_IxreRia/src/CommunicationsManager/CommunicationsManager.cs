@@ -261,10 +261,7 @@ namespace IxreRia.CommunicationsManager
                 if (ea is KeyboardAction)
                 {
                     KeyboardAction a = (KeyboardAction)ea;
-                    // The Key constructor receives the inverse of PressKey. The
-                    // Key-to-KeyboardAction direction in ConvertFunctionKeysToActionList uses
-                    // IsPress as it stands.
-                    result.Add(new Key(!a.PressKey, (ushort)a.HidId));
+                    result.Add(new Key(a.PressKey, (ushort)a.HidId));
                 }
                 else if (ea is DelayAction)
                 {
@@ -1086,11 +1083,11 @@ namespace IxreRia.CommunicationsManager
         }
 
         /// <summary>
-        /// Always returns false.
+        /// Enumerates the devices again; true when a board with outdated firmware was left out.
         /// </summary>
         public bool CheckHasOutdatedDevices()
         {
-            return false;
+            return executionEngine.CheckHasOutdatedDevices();
         }
 
         /// <summary>

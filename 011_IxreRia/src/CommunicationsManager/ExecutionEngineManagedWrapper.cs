@@ -1375,6 +1375,11 @@ namespace IxreRia.CommunicationsManager
                     busDriver.ActionListAddMouseMovment(1, mm.DeltaX, mm.ExecuteWithNext);
                     busDriver.ActionListAddMouseMovment(2, mm.DeltaY, mm.ExecuteWithNext);
                 }
+                else if (action is IxreRia.Actions.SetLedAction)
+                {
+                    var la = action as IxreRia.Actions.SetLedAction;
+                    busDriver.ActionListAddLed(la.Led, la.State);
+                }
                 else if (action is IxreRia.Actions.ActionChangeLayer)
                 {
                     // Layer changes cannot be part of a sequence. AssignMapping writes them with
@@ -2348,7 +2353,7 @@ namespace IxreRia.CommunicationsManager
         internal Dictionary<uint, BLManager.Entities.ProfileMapping> MLGLoadMappings(uint nr)
         {
             List<BusDriverWrapper.X2MacroButtonMapping> list = new List<BusDriverWrapper.X2MacroButtonMapping>();
-            busDriver.MLGLoadMappings(nr - 1);
+            list = busDriver.MLGLoadMappings(nr - 1);
             var ret = Convert(list);
 
             return ret;

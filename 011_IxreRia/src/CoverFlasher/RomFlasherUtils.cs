@@ -135,8 +135,6 @@ namespace IxreRia.CoverFlasher
 
                 d.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                     new System.Action( ()=>busDriver.Reconnect()));
-                // Calls the parameterless overload, which always returns false, so the result is
-                // true whenever flashing gets past the early exits.
                 upgradeHasFailed |= CheckIfUpgradeFailed();
             }
 
@@ -169,7 +167,7 @@ namespace IxreRia.CoverFlasher
         /// <returns></returns>
         private static bool CheckIfUpgradeFailed()
         {
-            return false;
+            return HasOutdatedDevices();
         }
 
         /// <summary>

@@ -182,6 +182,9 @@ namespace IxreRia.MivoVex
             ll_KnownType.Add(typeof(KeyboardAction));
             ll_KnownType.Add(typeof(RepeatAction));
             ll_KnownType.Add(typeof(MouseMoveAction));
+            ll_KnownType.Add(typeof(SetLedAction));
+            ll_KnownType.Add(typeof(ActionChangeLayer));
+            ll_KnownType.Add(typeof(ClipboardAction));
             ll_KnownType.Add(typeof(ActionAbstract));
             DataContractJsonSerializer ser =
                         new DataContractJsonSerializer(typeof(ActionList),
@@ -204,6 +207,9 @@ namespace IxreRia.MivoVex
             ll_KnownType.Add(typeof(KeyboardAction));
             ll_KnownType.Add(typeof(RepeatAction));
             ll_KnownType.Add(typeof(MouseMoveAction));
+            ll_KnownType.Add(typeof(SetLedAction));
+            ll_KnownType.Add(typeof(ActionChangeLayer));
+            ll_KnownType.Add(typeof(ClipboardAction));
             DataContractJsonSerializer ser =
                         new DataContractJsonSerializer(typeof(ActionList),
                          ll_KnownType);
