@@ -43,14 +43,14 @@ namespace DBUtils
         /// <summary>
         /// Returns compressed XML with one "d" element per Devices row that the caller is missing
         /// or holds in an older version. Keys of ids are device ids, values are the versions the
-        /// caller already has. An empty dictionary returns an empty array, which StoreDevices
-        /// treats as nothing to do.
+        /// caller already has. An empty dictionary, a caller that holds none, stands as the one id
+        /// Guid.Empty, which no row has, so every row is returned.
         /// </summary>
         public byte[] RetrieveDevices(Dictionary<Guid, int> ids)
         {
             if (ids.Count == 0)
             {
-                return new byte[0];
+                ids = new Dictionary<Guid, int> { { Guid.Empty, 0 } };
             }
             string whereClause = "";
             string whereClause2 = "";
@@ -74,7 +74,7 @@ namespace DBUtils
             }
 
             // Cuts the trailing " or " (4 characters) and, on the next line, the trailing " and "
-            // (5 characters). This is only sound because the empty case has already returned.
+            // (5 characters). This is only sound because the empty case has been given one id.
             whereClause = whereClause.Substring(0, whereClause.Length - 4);
             whereClause2 = whereClause2.Substring(0, whereClause2.Length - 5);
 
@@ -246,7 +246,7 @@ namespace DBUtils
         {
             if (ids.Count == 0)
             {
-                return new byte[0];
+                ids = new Dictionary<Guid, int> { { Guid.Empty, 0 } };
             }
             string whereClause = "";
             string whereClause2 = "";
@@ -421,7 +421,7 @@ namespace DBUtils
         {
             if (ids.Count == 0)
             {
-                return new byte[0];
+                ids = new Dictionary<Guid, int> { { Guid.Empty, 0 } };
             }
             string whereClause = "";
             string whereClause2 = "";

@@ -79,7 +79,9 @@ namespace IxreRia.BLManager.Entities
                 Device dev = new Device(deviceID);
                 this.Profile = dev.CreateProfile();
                 this.Profile.Name = this._name;
-                this.State = ProfileStateEnum.Default;
+                // No stored set has this id, so this is a new set, the user's own. Default sets
+                // come with the template, and DBUtils deletes at start those the template lacks.
+                this.State = ProfileStateEnum.User;
             }
 
             reader.Close();
@@ -1149,34 +1151,35 @@ namespace IxreRia.BLManager.Entities
             foreach (Guid prId in profiles)
             {
                 xtw.WriteStartElement("Profile");
-                parameters = new SQLiteParameter[] { new SQLiteParameter("@pId", prId) };
+                // Parameter names are matched exactly, so each is spelled as in its SQL.
+                parameters = new SQLiteParameter[] { new SQLiteParameter("@pid", prId) };
                 dr = BLManager.DBM.ExecuteReader("select * from  Profiles where id = @pid", parameters) as DbDataReader;
                 Utils.GetTableXML(ref xtw, dr);
                 dr.Close();
 
                 xtw.WriteStartElement("ProfileAlternators");
-                parameters = new SQLiteParameter[] { new SQLiteParameter("@pId", prId) };
+                parameters = new SQLiteParameter[] { new SQLiteParameter("@pid", prId) };
                 dr = BLManager.DBM.ExecuteReader("select * from  ProfileAlternators where ProfileID = @pid", parameters) as DbDataReader;
                 Utils.GetTableXML(ref xtw, dr);
                 dr.Close();
                 xtw.WriteEndElement();
 
                 xtw.WriteStartElement("CustomTriggers");
-                parameters = new SQLiteParameter[] { new SQLiteParameter("@pId", prId) };
+                parameters = new SQLiteParameter[] { new SQLiteParameter("@pid", prId) };
                 dr = BLManager.DBM.ExecuteReader("select * from  CustomTriggers where ProfileID = @pid", parameters) as DbDataReader;
                 Utils.GetTableXML(ref xtw, dr);
                 dr.Close();
                 xtw.WriteEndElement();
 
                 xtw.WriteStartElement("ProfileMappings");
-                parameters = new SQLiteParameter[] { new SQLiteParameter("@pId", prId) };
+                parameters = new SQLiteParameter[] { new SQLiteParameter("@pid", prId) };
                 dr = BLManager.DBM.ExecuteReader("select * from  ProfileMappings where ProfileID = @pid", parameters) as DbDataReader;
                 Utils.GetTableXML(ref xtw, dr);
                 dr.Close();
                 xtw.WriteEndElement();
 
                 xtw.WriteStartElement("ProfileActions");
-                parameters = new SQLiteParameter[] { new SQLiteParameter("@pId", prId) };
+                parameters = new SQLiteParameter[] { new SQLiteParameter("@pid", prId) };
                 dr = BLManager.DBM.ExecuteReader("select * from  ProfileActions  where ProfileID = @pid", parameters) as DbDataReader;
                 Utils.GetTableXML(ref xtw, dr);
                 dr.Close();
