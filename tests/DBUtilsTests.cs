@@ -9,7 +9,7 @@ namespace RenmeRia.Tests
 {
     public class DBUtilsTests
     {
-        const string Schema = @"
+        internal const string Schema = @"
             create table DBInfo(Version int NOT NULL DEFAULT 0); insert into DBInfo values(4);
             create table Devices(id uniqueidentifier PRIMARY KEY, Name nvarchar(50), Version int NOT NULL DEFAULT 0);
             create table DeviceAlternators(id uniqueidentifier, DeviceID uniqueidentifier);

@@ -12,7 +12,6 @@ using DBUtils;
 using Localization;
 using Microsoft.Win32;
 using IxreRia.BLManager;
-using IxreRia.Communications;
 using IxreRia.DownloaderDB;
 using IxreRia.DownloaderEngine;
 using IxreRia.Utils;

@@ -112,6 +112,7 @@ namespace RenmeRia
         if (BLManager.DriverProfile != null)
             this.BLManager_OnTrayNotificationChanged(IxreRia.BLManager.BLManager.DriverProfile.Name, default(TrayIconStatus));
         App.GUI.OnStatisticsStatusChange += new GuiManager.StatisticsStatusChangedEventHandler(this.GUI_OnStatisticsStatusChange);
+        this.InitSettings();
         this.TMR.Interval = TimeSpan.FromMilliseconds(1000.0);
         this.TMR.Tick += new EventHandler(this.TMR_Tick);
         if (BLManager.AutoCheckUpdates)

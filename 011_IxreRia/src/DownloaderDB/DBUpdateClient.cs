@@ -28,7 +28,7 @@ namespace IxreRia.DownloaderDB
 			Writing
 		}
 
-		private const string address = "http://zengine.taltafen.com/SSDBUpdates/";
+		private static string address { get { return CombineUrl(System.Configuration.ConfigurationManager.AppSettings["UpdateServer"] ?? "http://zengine.taltafen.com/", "SSDBUpdates/"); } }
 		private const string updaterWebService = "DBHandler.ashx";
 		private const string versionsFileName = "GetVersions.ashx";
 

@@ -15,7 +15,7 @@ namespace IxreRia.DownloaderEngine
             ApplyUpdate
         }
 
-        private const string address = "http://zengine.taltafen.com/SSEngineUpdates/";
+        private static string address { get { return CombineUrl(System.Configuration.ConfigurationManager.AppSettings["UpdateServer"] ?? "http://zengine.taltafen.com/", "SSEngineUpdates/"); } }
         private const string versionsFileName = "versions.txt";
         private const string updaterExeName = "SteelSetup.exe";
         private const string x64_ext = "x64";
@@ -124,6 +124,41 @@ namespace IxreRia.DownloaderEngine
             result = Path.Combine(Path.GetTempPath(), result);
             Directory.CreateDirectory(result);
             return result;
+        }
+
+        public static bool DownloadAndApplyUpdate(OnProgress onProgress)
+        {
+            string updateDir = GetTempDirectory();
+            string packageName = String.Format("{0}.{1}.{2}_{3}.zip", lastUpdateChecked[0], lastUpdateChecked[1], lastUpdateChecked[2], Environment.Is64BitOperatingSystem ? x64_ext : x32_ext);
+            string packageFile = Path.Combine(updateDir, packageName);
+
+            try
+            {
+                if (!DownloadFile(onProgress, CombineUrl(address, packageName), packageFile))
+                {
+                    return false;
+                }
+
+                if (!onProgress(0, Operations.Extract))
+                {
+                    return false;
+                }
+
+                ExtractFile(packageFile, updateDir, onProgress);
+
+                if (!onProgress(0, Operations.ApplyUpdate))
+                {
+                    return false;
+                }
+
+                System.Diagnostics.Process.Start(Path.Combine(updateDir, updaterExeName));
+            }
+            catch (Exception ex)
+            {
+                Utilities.LogWriter.LogSystem(ex.ToString());
+                return false;
+            }
+            return true;
         }
 
         private static bool DownloadFile(OnProgress onProgress, string remoteFilename, string localFilename)

@@ -1,0 +1,279 @@
+using System;
+using System.Threading;
+using System.Windows;
+using IxreRia;
+using IxreRia.BLManager;
+using IxreRia.DownloaderDB;
+using IxreRia.DownloaderEngine;
+
+namespace SSEngineWinGui
+{
+    /// <summary>
+    /// The program's GUI: the main window, the settings dialog, the update checks and the message
+    /// boxes that the engine and the plug-ins show from any thread.
+    /// </summary>
+    public class GuiManager
+    {
+        public delegate void StatisticsStatusChangedEventHandler(bool newStatus);
+
+        public delegate void CallbackCheckFinished();
+
+        public delegate void dialogMethod();
+
+        /// <summary>
+        /// Raised when the settings dialog is closed with OK; the program stores both values.
+        /// </summary>
+        public delegate void SettingsSavedEventHandler(bool autoCheckUpdates, int guiState);
+
+        private const string Caption = "RenmeRia";
+
+        /// <summary>
+        /// Raised when the main window has closed.
+        /// </summary>
+        public static event EventHandler OnCloseWindow;
+
+        public static event SettingsSavedEventHandler OnSettingsSaved;
+
+        /// <summary>
+        /// The main window's start-up choice that the settings dialog shows: -1 hidden, 0 normal,
+        /// 1 normal on the cursor's screen, 2 maximised. The program sets it from its configuration.
+        /// </summary>
+        public static int GuiState;
+
+        public event StatisticsStatusChangedEventHandler OnStatisticsStatusChange;
+
+        public static GuiManager Instance { get; private set; }
+
+        public static bool DialogShowing { get; private set; }
+
+        public Window MainGui { get; private set; }
+
+        public GuiManager()
+        {
+            Instance = this;
+            BLManager.OnShowResultMessageBoxFromOtherThreadEvent += ShowResultMessageBoxFromOtherThread;
+            BLManager.OnShowResultMessageBoxFromOtherThreadEvent2 += ShowResultMessageBoxFromOtherThread;
+        }
+
+        /// <summary>
+        /// Creates the main window, hidden, unless it exists.
+        /// </summary>
+        public void InitGui()
+        {
+            if (MainGui != null)
+                return;
+
+            MainGui = new MainWindow();
+            MainGui.IsVisibleChanged += (s, e) => BLManager.IsGUIVisible = (bool)e.NewValue;
+            MainGui.Closed += (s, e) =>
+            {
+                BLManager.IsGUIVisible = false;
+                if (OnCloseWindow != null)
+                    OnCloseWindow(this, EventArgs.Empty);
+            };
+        }
+
+        /// <summary>
+        /// Shows the main window; a minimised one comes back in its normal state.
+        /// </summary>
+        public void MainGuiShow()
+        {
+            InitGui();
+            MainGuiShow(true, MainGui.WindowState == WindowState.Minimized ? WindowState.Normal : MainGui.WindowState);
+        }
+
+        public void MainGuiShow(bool activate, WindowState state)
+        {
+            InitGui();
+            MainGui.WindowState = state;
+            MainGui.Show();
+            if (activate)
+                MainGui.Activate();
+        }
+
+        /// <summary>
+        /// Drops the closed main window so the next show creates a new one.
+        /// </summary>
+        public static void ClearInstance()
+        {
+            if (Instance != null)
+                Instance.MainGui = null;
+        }
+
+        public static Window GetMainGuiFromInstance()
+        {
+            return Instance == null ? null : Instance.MainGui;
+        }
+
+        /// <summary>
+        /// Runs the dialog unless another one runs; DialogShowing is set while it runs.
+        /// </summary>
+        public static void AllowOneDialog(dialogMethod method)
+        {
+            if (DialogShowing)
+                return;
+
+            DialogShowing = true;
+            try
+            {
+                method();
+            }
+            finally
+            {
+                DialogShowing = false;
+            }
+        }
+
+        public static void ShowSettingsDialog()
+        {
+            SettingsWindow settings = new SettingsWindow();
+            settings.AutoCheckUpdates = BLManager.AutoCheckUpdates;
+            settings.GuiState = GuiState;
+            Window owner = GetMainGuiFromInstance();
+            if (owner != null && owner.IsVisible)
+                settings.Owner = owner;
+
+            if (settings.ShowDialog() == true)
+            {
+                GuiState = settings.GuiState;
+                if (OnSettingsSaved != null)
+                    OnSettingsSaved(settings.AutoCheckUpdates, settings.GuiState);
+            }
+        }
+
+        #region << Message boxes >>
+
+        public static WPFMessageBoxResult ShowResultMessageBoxFromOtherThread(string message)
+        {
+            return ShowResultMessageBoxFromOtherThread(message, WPFMessageBoxButtons.OK, WPFMessageBoxImage.Asterisk);
+        }
+
+        public static WPFMessageBoxResult ShowResultMessageBoxFromOtherThread(string message, WPFMessageBoxButtons buttons, WPFMessageBoxImage image)
+        {
+            return showMessageBox(GetMainGuiFromInstance(), message, buttons, image);
+        }
+
+        public static WPFMessageBoxResult ShowResultMessageBoxFromOtherThreadError(string message)
+        {
+            return ShowResultMessageBoxFromOtherThread(message, WPFMessageBoxButtons.OK, WPFMessageBoxImage.Hand);
+        }
+
+        /// <summary>
+        /// The numbers are those of WPFMessageBoxButtons and WPFMessageBoxImage; a number that
+        /// names no YesNo gives an OK button.
+        /// </summary>
+        public WPFMessageBoxResult ShowResultMessageBoxFromOtherThread2(string message, int buttons, int image)
+        {
+            return ShowResultMessageBoxFromOtherThread(message, (WPFMessageBoxButtons)buttons, (WPFMessageBoxImage)image);
+        }
+
+        /// <summary>
+        /// Shows the box on the GUI thread, whatever thread asks, and waits for the answer. The
+        /// owner is used while it is visible.
+        /// </summary>
+        private static WPFMessageBoxResult showMessageBox(Window owner, string message, WPFMessageBoxButtons buttons, WPFMessageBoxImage image)
+        {
+            MessageBoxButton button = buttons == WPFMessageBoxButtons.YesNo ? MessageBoxButton.YesNo : MessageBoxButton.OK;
+            MessageBoxImage icon;
+            switch (image)
+            {
+                case WPFMessageBoxImage.Alert:
+                    icon = MessageBoxImage.Warning;
+                    break;
+                case WPFMessageBoxImage.Hand:
+                    icon = MessageBoxImage.Error;
+                    break;
+                default:
+                    icon = MessageBoxImage.Information;
+                    break;
+            }
+
+            MessageBoxResult result = MessageBoxResult.OK;
+            Application.Current.Dispatcher.Invoke((Action)(() =>
+            {
+                if (owner != null && owner.IsVisible)
+                    result = MessageBox.Show(owner, message, Caption, button, icon);
+                else
+                    result = MessageBox.Show(message, Caption, button, icon);
+            }));
+
+            switch (result)
+            {
+                case MessageBoxResult.Yes:
+                    return WPFMessageBoxResult.Yes;
+                case MessageBoxResult.No:
+                    return WPFMessageBoxResult.No;
+                default:
+                    return WPFMessageBoxResult.Ok;
+            }
+        }
+
+        #endregion << Message boxes >>
+
+        #region << Updates >>
+
+        /// <summary>
+        /// Asks the update server for a newer program on a background thread. A found update is
+        /// offered to the user and, when accepted, downloaded and its setup started. A manual check
+        /// also reports that nothing was found.
+        /// </summary>
+        public static void RunCheckForUpdateApplication(bool manual, CallbackCheckFinished callback)
+        {
+            Thread thread = new Thread(() =>
+            {
+                bool? found = UpdateClient.NewUpdateAvailable(manual);
+                if (found == true)
+                {
+                    if (ShowResultMessageBoxFromOtherThread("A new version of the program is available. Download and install it now?", WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Asterisk) == WPFMessageBoxResult.Yes)
+                    {
+                        if (!UpdateClient.DownloadAndApplyUpdate((progress, operation) => true))
+                            ShowResultMessageBoxFromOtherThreadError("The update could not be downloaded or started.");
+                    }
+                }
+                else if (manual)
+                {
+                    ShowResultMessageBoxFromOtherThread("The program is up to date.");
+                }
+
+                if (callback != null)
+                    callback();
+            });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        /// <summary>
+        /// Asks the update server for database updates on a background thread. When the user
+        /// accepts, they are downloaded and applied, and the program restarts. A manual check also
+        /// reports that nothing was found or that the server could not be reached.
+        /// </summary>
+        public static void RunCheckForDBUpdate(bool manual, Window owner)
+        {
+            Thread thread = new Thread(() =>
+            {
+                bool? found = DBUpdateClient.NewUpdateAvailable(manual);
+                if (found == true)
+                {
+                    if (showMessageBox(owner, "Database updates are available. Download them now? The program restarts afterwards.", WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Asterisk) == WPFMessageBoxResult.Yes)
+                    {
+                        if (DBUpdateClient.DownloadUpdate((progress, operation) => true))
+                            Application.Current.Dispatcher.Invoke((Action)DBUpdateClient.Reboot);
+                        else
+                            showMessageBox(owner, "The database updates could not be downloaded.", WPFMessageBoxButtons.OK, WPFMessageBoxImage.Hand);
+                    }
+                }
+                else if (manual)
+                {
+                    if (found == false)
+                        showMessageBox(owner, "The database is up to date.", WPFMessageBoxButtons.OK, WPFMessageBoxImage.Asterisk);
+                    else
+                        showMessageBox(owner, "The update server could not be reached.", WPFMessageBoxButtons.OK, WPFMessageBoxImage.Alert);
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        #endregion << Updates >>
+    }
+}

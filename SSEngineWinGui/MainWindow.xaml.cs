@@ -1,0 +1,385 @@
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using ISSPlugin;
+using IxreRia;
+using IxreRia.BLManager;
+using IxreRia.BLManager.Entities;
+using Microsoft.Win32;
+
+namespace SSEngineWinGui
+{
+    /// <summary>
+    /// The main window: the profile sets, the connected devices and, for the selected set and
+    /// device, the editors of the device's plug-in.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        private const string ExportFilter = "Profile set (*.set)|*.set|All files (*.*)|*.*";
+
+        /// <summary>
+        /// The selected set, loaded for the selected device: its Profile is what the editors edit.
+        /// </summary>
+        private MasterProfile editedSet;
+        private ISSSettingsEditor settingsEditor;
+        private ISSEditor triggerEditor;
+        private bool filling;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            BLManager.OnReloadDeviceListEvent += BLManager_OnReloadDeviceListEvent;
+            Closed += (s, e) => BLManager.OnReloadDeviceListEvent -= BLManager_OnReloadDeviceListEvent;
+            fillLists(BLManager.DriverProfile == null ? Guid.Empty : BLManager.DriverProfile.ID);
+        }
+
+        /// <summary>
+        /// Raised by the engine, on its own thread, when a device connects or disconnects.
+        /// </summary>
+        private void BLManager_OnReloadDeviceListEvent()
+        {
+            Dispatcher.BeginInvoke((System.Action)(() => fillLists(selectedSetId())));
+        }
+
+        #region << Lists >>
+
+        /// <summary>
+        /// Lists the sets of the connected devices, the active one marked, and the connected
+        /// devices; selects the given set and keeps the selected device while it is connected.
+        /// </summary>
+        private void fillLists(Guid setToSelect)
+        {
+            Guid deviceToSelect = selectedDeviceId();
+            filling = true;
+
+            setsList.Items.Clear();
+            foreach (ProfileInfoStruct info in MasterProfile.GetMasterProfilesForConnectedDevices())
+            {
+                ListBoxItem item = new ListBoxItem();
+                item.Tag = info;
+                setsList.Items.Add(item);
+                if (info.ID == setToSelect)
+                    setsList.SelectedItem = item;
+            }
+            markActive();
+
+            devicesList.Items.Clear();
+            foreach (DeviceInfoStruct device in BLManager.ConnectedDevices)
+            {
+                devicesList.Items.Add(device);
+                if (device.ID == deviceToSelect)
+                    devicesList.SelectedIndex = devicesList.Items.Count - 1;
+            }
+            if (devicesList.SelectedIndex < 0 && devicesList.Items.Count > 0)
+                devicesList.SelectedIndex = 0;
+
+            filling = false;
+            ListBoxItem selected = setsList.SelectedItem as ListBoxItem;
+            setNameBox.Text = selected == null ? "" : ((ProfileInfoStruct)selected.Tag).Name;
+            loadEditors();
+        }
+
+        /// <summary>
+        /// Writes each set's name, with a mark on the set the devices run (BLManager.DriverProfile).
+        /// </summary>
+        private void markActive()
+        {
+            foreach (ListBoxItem item in setsList.Items)
+            {
+                ProfileInfoStruct info = (ProfileInfoStruct)item.Tag;
+                bool active = BLManager.DriverProfile != null && BLManager.DriverProfile.ID == info.ID;
+                item.Content = active ? info.Name + "  (active)" : info.Name;
+            }
+        }
+
+        private Guid selectedSetId()
+        {
+            ListBoxItem item = setsList.SelectedItem as ListBoxItem;
+            return item == null ? Guid.Empty : ((ProfileInfoStruct)item.Tag).ID;
+        }
+
+        /// <summary>
+        /// The selected device, or the first connected one; Guid.Empty when none is connected.
+        /// </summary>
+        private Guid selectedDeviceId()
+        {
+            if (devicesList.SelectedItem != null)
+                return ((DeviceInfoStruct)devicesList.SelectedItem).ID;
+            if (devicesList.Items.Count > 0)
+                return ((DeviceInfoStruct)devicesList.Items[0]).ID;
+            return Guid.Empty;
+        }
+
+        private void setsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (filling)
+                return;
+            ListBoxItem selected = setsList.SelectedItem as ListBoxItem;
+            setNameBox.Text = selected == null ? "" : ((ProfileInfoStruct)selected.Tag).Name;
+            loadEditors();
+        }
+
+        private void devicesList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (filling)
+                return;
+            loadEditors();
+        }
+
+        #endregion << Lists >>
+
+        #region << Plug-in editors >>
+
+        /// <summary>
+        /// Loads the selected set for the selected device and shows its plug-in's settings editor
+        /// with the profile's settings and, where the plug-in has one, its trigger editor with the
+        /// profile's custom triggers. Devices without a plug-in show nothing.
+        /// </summary>
+        private void loadEditors()
+        {
+            editedSet = null;
+            settingsEditor = null;
+            triggerEditor = null;
+            settingsHost.Content = null;
+            triggerHost.Content = null;
+            saveButton.IsEnabled = false;
+            triggersPanel.Visibility = Visibility.Collapsed;
+
+            Guid setId = selectedSetId();
+            if (setId == Guid.Empty || devicesList.SelectedItem == null)
+                return;
+
+            DeviceInfoStruct device = (DeviceInfoStruct)devicesList.SelectedItem;
+            editedSet = new MasterProfile(setId, device.ID);
+
+            ISSPlugin.ISSPlugin plugin;
+            if (!BLManager.Plugins.TryGetValue(device.PhysicalID, out plugin))
+                return;
+
+            ISSSettingsEditor editor = plugin.GetSettingsEditor();
+            if (editor != null)
+            {
+                settingsEditor = editor;
+                settingsHost.Content = editor;
+                editor.Load(editedSet.Profile.Settings);
+                editor.OnStateChange += (s, e) => saveButton.IsEnabled = editor.IsEdited() && editor.IsValidSaveState();
+            }
+
+            ISSEditor trigEditor = plugin.GetEditor();
+            if (trigEditor != null)
+            {
+                triggerEditor = trigEditor;
+                triggersPanel.Visibility = Visibility.Visible;
+                triggerHost.Content = trigEditor;
+                trigEditor.Load(null);
+                trigEditor.OnStateChange += (s, e) => updateAddTrigger();
+                actionsBox.ItemsSource = editedSet.Profile.GetAllActions();
+                triggersList.ItemsSource = editedSet.Profile.CustomTriggers;
+                triggerNameBox.Text = "";
+                updateAddTrigger();
+            }
+        }
+
+        private void saveButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (!canChange())
+                return;
+
+            editedSet.Profile.Settings = settingsEditor.Save();
+            if (applySet())
+            {
+                settingsEditor.Load(editedSet.Profile.Settings);
+                saveButton.IsEnabled = false;
+            }
+        }
+
+        private void updateAddTrigger()
+        {
+            addTriggerButton.IsEnabled = triggerEditor != null && triggerEditor.IsValidSaveState()
+                && actionsBox.SelectedItem != null && triggerNameBox.Text.Trim() != "";
+        }
+
+        private void triggerNameBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            updateAddTrigger();
+        }
+
+        private void actionsBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            updateAddTrigger();
+        }
+
+        /// <summary>
+        /// The trigger the editor holds becomes a custom trigger of the profile, running the
+        /// chosen action's lists, and the set is saved and applied.
+        /// </summary>
+        private void addTriggerButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (!canChange())
+                return;
+
+            IxreRia.BLManager.Entities.Action action = (IxreRia.BLManager.Entities.Action)actionsBox.SelectedItem;
+            CustomTrigger trigger = new CustomTrigger(editedSet.Profile);
+            trigger.Name = triggerNameBox.Text.Trim();
+            trigger.TriggerData = triggerEditor.Save();
+            trigger.Action = action.ActionLists == null ? null : action.ActionLists.Combine();
+            editedSet.Profile.CustomTriggers.Add(trigger);
+
+            if (applySet())
+            {
+                triggersList.Items.Refresh();
+                triggerNameBox.Text = "";
+                triggerEditor.Load(null);
+                updateAddTrigger();
+            }
+        }
+
+        /// <summary>
+        /// A profile that comes with the program is never written (Profile.Save), so it is not
+        /// changed here either.
+        /// </summary>
+        private bool canChange()
+        {
+            if (editedSet.Profile.State != ProfileStateEnum.Default)
+                return true;
+
+            GuiManager.ShowResultMessageBoxFromOtherThread("This profile set comes with the program and cannot be changed. Copy it and change the copy.");
+            return false;
+        }
+
+        /// <summary>
+        /// Saves the edited set and makes it the active one, which sends its mappings, custom
+        /// triggers and settings to the devices and their detectors.
+        /// </summary>
+        private bool applySet()
+        {
+            if (!editedSet.Save())
+            {
+                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be saved.");
+                return false;
+            }
+
+            activate(editedSet);
+            return true;
+        }
+
+        #endregion << Plug-in editors >>
+
+        #region << Profile sets >>
+
+        /// <summary>
+        /// The user's choice also ends an automatic switch, so leaving the program that caused it
+        /// does not switch back.
+        /// </summary>
+        private void activate(MasterProfile set)
+        {
+            set.SetActive(true);
+            BLManager.PreviousProfile = null;
+            markActive();
+        }
+
+        private string setName()
+        {
+            string name = setNameBox.Text.Trim();
+            return name == "" ? "New profile set" : name;
+        }
+
+        private void activateButton_Click(object sender, RoutedEventArgs e)
+        {
+            Guid setId = selectedSetId();
+            if (setId == Guid.Empty)
+                return;
+
+            activate(new MasterProfile(setId, selectedDeviceId()));
+        }
+
+        private void newButton_Click(object sender, RoutedEventArgs e)
+        {
+            Guid deviceId = selectedDeviceId();
+            if (deviceId == Guid.Empty)
+                return;
+
+            MasterProfile set = MasterProfile.CreateMasterProfile(deviceId);
+            set.Name = setName();
+            set.State = ProfileStateEnum.User;
+            set.Profile.Name = set.Name;
+            if (set.Save())
+                fillLists(set.ID);
+            else
+                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be created.");
+        }
+
+        private void copyButton_Click(object sender, RoutedEventArgs e)
+        {
+            Guid setId = selectedSetId();
+            if (setId == Guid.Empty)
+                return;
+
+            string name = setName();
+            Guid copyId = MasterProfile.CreateCopy(setId, selectedDeviceId(), ref name);
+            if (copyId != Guid.Empty)
+                fillLists(copyId);
+            else
+                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be copied.");
+        }
+
+        private void renameButton_Click(object sender, RoutedEventArgs e)
+        {
+            Guid setId = selectedSetId();
+            if (setId == Guid.Empty)
+                return;
+
+            MasterProfile set = new MasterProfile(setId, selectedDeviceId());
+            set.Name = setName();
+            if (set.Save())
+                fillLists(setId);
+            else
+                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be renamed.");
+        }
+
+        private void deleteButton_Click(object sender, RoutedEventArgs e)
+        {
+            Guid setId = selectedSetId();
+            if (setId == Guid.Empty)
+                return;
+
+            if (GuiManager.ShowResultMessageBoxFromOtherThread("Delete the profile set " + setNameBox.Text + "?", WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Alert) != WPFMessageBoxResult.Yes)
+                return;
+
+            if (MasterProfile.Delete(setId))
+                fillLists(Guid.Empty);
+            else
+                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be deleted. Sets that come with the program cannot be deleted.");
+        }
+
+        private void exportButton_Click(object sender, RoutedEventArgs e)
+        {
+            Guid setId = selectedSetId();
+            if (setId == Guid.Empty)
+                return;
+
+            SaveFileDialog dialog = new SaveFileDialog();
+            dialog.Filter = ExportFilter;
+            dialog.FileName = setNameBox.Text;
+            if (dialog.ShowDialog(this) == true)
+                File.WriteAllBytes(dialog.FileName, MasterProfile.Export(setId));
+        }
+
+        private void importButton_Click(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Filter = ExportFilter;
+            if (dialog.ShowDialog(this) != true)
+                return;
+
+            Guid setId;
+            if (MasterProfile.Import(File.ReadAllBytes(dialog.FileName), out setId))
+                fillLists(setId);
+            else
+                GuiManager.ShowResultMessageBoxFromOtherThreadError("The file could not be imported.");
+        }
+
+        #endregion << Profile sets >>
+    }
+}
