@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Threading;
@@ -17,12 +14,10 @@ using Xunit;
 namespace RenmeRia.Tests
 {
     /// <summary>
-    /// The update clients against the stand-in update server (stubs/UpdateServer), started here
-    /// on a free loopback port. The clients run in an AppDomain of their own whose config file
-    /// holds the "UpdateServer" setting, as the program's config would (Mono reads a config
-    /// file once per AppDomain; RefreshSection does nothing there).
+    /// The update clients against the stand-in update server (stubs/UpdateServer), pointed at it
+    /// by the "UpdateServer" setting.
     /// </summary>
-    public class UpdateTests : IDisposable
+    public class UpdateTests : LoopbackServerTest
     {
         /// <summary>The client calls the tests make, run in the AppDomain that holds the setting.</summary>
         public class Clients : MarshalByRefObject
@@ -63,51 +58,22 @@ namespace RenmeRia.Tests
             return Path.Combine(Path.GetTempPath(), "rr_" + Guid.NewGuid().ToString("N"));
         }
 
-        readonly int port;
-        Process server;
-        AppDomain domain;
         readonly string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
-        public UpdateTests()
+        public override void Dispose()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-        }
-
-        public void Dispose()
-        {
-            if (domain != null)
-            {
-                AppDomain.Unload(domain);
-            }
-            if (server != null)
-            {
-                server.Kill();
-                server.WaitForExit();
-            }
+            base.Dispose();
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
         }
 
         Clients ClientsPointedAtPort()
         {
-            var config = TempName() + ".config";
-            File.WriteAllText(config, "<configuration><appSettings><add key=\"UpdateServer\" value=\"http://127.0.0.1:" + port + "/\" /></appSettings></configuration>");
-            domain = AppDomain.CreateDomain("clients", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
-            return (Clients)domain.CreateInstanceAndUnwrap(typeof(Clients).Assembly.FullName, typeof(Clients).FullName);
+            return ClientWithSetting<Clients>("UpdateServer", "http://127.0.0.1:" + port + "/");
         }
 
         void StartServer(string db, string folder)
         {
-            var info = new ProcessStartInfo("mono", "UpdateServer.exe \"" + db + "\" " + port + " \"" + folder + "\"")
-            {
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            server = Process.Start(info);
-            Assert.StartsWith("Listening on", server.StandardOutput.ReadLine());
+            StartServer("UpdateServer.exe \"" + db + "\" " + port + " \"" + folder + "\"");
         }
 
         static void Device(string db, Guid id, int version)

@@ -58,7 +58,7 @@ namespace SSEWebClnt
 
     public class SSEWebSrvConnector
     {
-        const string ConnectionUrl = "http://voice-server.example/Server/externalhandler.ashx";
+        static string ConnectionUrl { get { return System.Configuration.ConfigurationManager.AppSettings["SSEWebClnt.ConnectionUrl"] ?? "http://voice-server.example/Server/externalhandler.ashx"; } }
 
 
         public static Constants.RensposeCode RegisterUser(string loginName, string firstName, string lastName, string email, string password, UserInfo userInfo)

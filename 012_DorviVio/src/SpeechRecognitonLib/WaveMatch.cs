@@ -2,8 +2,8 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using NAudio.Wave;
-using DorviVio.ZScript;
-using DorviVio.ZScript.ScriptEnginePlaceholder.ZVoicePatternCommand.ZPattern;
+using VoicePatterWrapper = DorviVio.ZScript.VoicePatterWrapper;
+using ZReducedPattern = DorviVio.ZScript.ScriptEnginePlaceholder.ZVoicePatternCommand.ZPattern.ZReducedPattern;
 using ISSPlugin;
 
 namespace SpeechRecognitonLib

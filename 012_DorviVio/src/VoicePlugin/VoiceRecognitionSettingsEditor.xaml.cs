@@ -6,7 +6,6 @@ using SSEngineWinGui;
 using Utilities;
 using VoicePlugin.Voice;
 using SSEWebClnt;
-using SSEWebClnt.Messages.API;
 using SSEWebCommon;
 using VoicePlugin.UserManagement;
 using Localization;
@@ -82,17 +81,17 @@ namespace VoicePlugin
         {
             // Only delay and accuracy go into the saved settings; the key and vocon state live in
             // ClientDataStore.
-            return new RecognitionSettings(delayScroll.Rez, accuracyScroll.Rez);
+            return new VoicePluginSettings(delayScroll.Rez, accuracyScroll.Rez);
         }
 
         public void Load(object settings)
         {
-            // A null or foreign settings object falls back to a default RecognitionSettings
+            // A null or foreign settings object falls back to a default VoicePluginSettings
             // instead of failing.
-            var s = settings as RecognitionSettings;
+            var s = settings as VoicePluginSettings;
             if(s == null)
             {
-                s = new RecognitionSettings();
+                s = new VoicePluginSettings();
             }
             // Suppresses scroll_change while the controls are filled from settings, so loading
             // alone does not mark the editor as edited; isEdited is reset afterwards for the same

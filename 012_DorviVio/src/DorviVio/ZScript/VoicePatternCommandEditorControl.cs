@@ -14,6 +14,7 @@ using Utilities;
 using DorviVio.CommunicationsManager.Say2PlayWrapper;
 using DorviVio.ZScript.SepparateTriggerEditors;
 using DorviVio.ZScript.VoicePatterWrapper;
+using D3HeadsetPlugin.D3;
 
 namespace DorviVio.ZScript
 {
