@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using ILorviRel;
+using ISSPlugin;
 using Utilities;
 
 namespace MousePlugin
@@ -13,10 +13,10 @@ namespace MousePlugin
         /// </summary>
         private const int defaultProfileNr = 0;
 
-		private LorviRel plugin;
+		private SSPlugin plugin;
         private readonly DriverWrapper wrapper;
 
-        public XnaMouseDetector(LorviRel plugin)
+        public XnaMouseDetector(SSPlugin plugin)
         {
             this.plugin = plugin; // store for later use
             // The wrapper is fetched once at construction, so Initialize uses whatever the plugin
