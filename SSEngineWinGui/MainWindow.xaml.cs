@@ -302,7 +302,6 @@ namespace SSEngineWinGui
 
             MasterProfile set = MasterProfile.CreateMasterProfile(deviceId);
             set.Name = setName();
-            set.State = ProfileStateEnum.User;
             set.Profile.Name = set.Name;
             if (set.Save())
                 fillLists(set.ID);

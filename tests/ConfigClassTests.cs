@@ -45,18 +45,12 @@ namespace RenmeRia.Tests
         }
 
         [Fact]
-        public void WithoutFileOrWithUnreadableFileTheWindowShows()
+        public void WithoutFileTheWindowShows()
         {
             WithUserFileKept(() =>
             {
                 if (File.Exists(File_))
                     File.Delete(File_);
-                ConfigClass.ConfData.GuiState = -1;
-                ConfigClass.LoadConf();
-                Assert.Equal(0, ConfigClass.ConfData.GuiState);
-
-                Directory.CreateDirectory(Path.GetDirectoryName(File_));
-                File.WriteAllText(File_, "not xml");
                 ConfigClass.ConfData.GuiState = -1;
                 ConfigClass.LoadConf();
                 Assert.Equal(0, ConfigClass.ConfData.GuiState);

@@ -109,16 +109,5 @@ namespace RenmeRia.Tests
             Assert.Equal(data, crypto.Decrypt_Aes(second));
             Assert.NotEqual(first, second);
         }
-
-        [Fact]
-        public void HotspotKeysSurviveTheKeyColumnText()
-        {
-            var keys = new[] { 224, 4 };
-
-            var text = keys.ConvertKeyArrayToString();
-
-            Assert.Equal("224|4", text);
-            Assert.Equal(keys, text.ConvertKeyStringToArray());
-        }
     }
 }

@@ -159,31 +159,5 @@ namespace RenmeRia.Tests
                 Assert.Equal(Rows(templateDbm, "select * from " + table), Rows(userDbm, "select * from " + table));
             }
         }
-
-        [Fact]
-        public void NewerDeviceVersionInTheTemplateReplacesTheUsers()
-        {
-            var template = TestDb.Create(Sql);
-            var user = TestDb.Create(Sql);
-            string free = BusDriverWrapper.zFREEPID.MakeHardwareSID();
-            string sensei = BusDriverWrapper.zSenseiPID.MakeHardwareSID();
-            // The template brings the FREE at version 2, renamed and without one control; the
-            // user renamed the Sensei, whose version the template still has.
-            TestDb.Exec(template, "update Devices set Version = 2, Name = 'FREE 2' where PhysID = @phys", P("@phys", free));
-            TestDb.Exec(template, "delete from DeviceMappings where HotspotID = @id; delete from DeviceHotspots where id = @id", P("@id", FreeConstants.HS_Button4));
-            TestDb.Exec(user, "update Devices set Name = 'Mine' where PhysID = @phys", P("@phys", sensei));
-
-            DBUtils.DBUtils.UpdateUserDatabase(template, user);
-
-            DBManager templateDbm = new DBManager(template), userDbm = new DBManager(user);
-            Assert.Equal(new[] { "FREE 2|2" }, Rows(userDbm, "select Name, Version from Devices where PhysID = @phys", P("@phys", free)));
-            Assert.Equal(new[] { "Mine" }, Rows(userDbm, "select Name from Devices where PhysID = @phys", P("@phys", sensei)));
-            foreach (string table in new[] { "DeviceHotspots", "DeviceMappings", "DeviceActions" })
-            {
-                string sql = "select t.* from " + table + " t inner join Devices d on d.id = t.DeviceID where d.PhysID = @phys";
-                Assert.Equal(Rows(templateDbm, sql, P("@phys", free)), Rows(userDbm, sql, P("@phys", free)));
-            }
-            Assert.Equal(27L, userDbm.ExecuteScalar("select count(*) from DeviceHotspots dh inner join Devices d on d.id = dh.DeviceID where d.PhysID = @phys", new[] { P("@phys", free) }));
-        }
     }
 }

@@ -113,7 +113,7 @@ namespace RenmeRia.Tests
 
     /// <summary>
     /// Voice pattern matching: the recorded take reduced by WaveMatch (as the pattern editor
-    /// does) against what is heard, frame by frame (as VoicePatternEngine does).
+    /// does) against what is heard, frame by frame.
     /// </summary>
     public class VoicePatternTests
     {

@@ -20,7 +20,7 @@ namespace RenmeRia
         }
 
         /// <summary>
-        /// A missing or unreadable file leaves the defaults.
+        /// Without a saved file the defaults stay.
         /// </summary>
         public static void LoadConf()
         {
@@ -28,16 +28,9 @@ namespace RenmeRia
             if (!File.Exists(FileName))
                 return;
 
-            try
+            using (FileStream stream = File.OpenRead(FileName))
             {
-                using (FileStream stream = File.OpenRead(FileName))
-                {
-                    ConfData = (ConfData)new XmlSerializer(typeof(ConfData)).Deserialize(stream);
-                }
-            }
-            catch (Exception)
-            {
-                ConfData = new ConfData();
+                ConfData = (ConfData)new XmlSerializer(typeof(ConfData)).Deserialize(stream);
             }
         }
 

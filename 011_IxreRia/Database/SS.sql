@@ -34,7 +34,7 @@ insert into DBInfo(Version) values(4);
 -- 646f45ec-5a3c-443d-8845-94d2346ba897
 insert into ProfileCategories(id) values(X'EC456F643C5A3D44884594D2346BA897');
 
--- Devices. Image is a blank placeholder picture; PluginDLL names the plug-in the engine loads
+-- Devices. Image is a blank 1x1 picture; PluginDLL names the plug-in the engine loads
 -- from its own folder for the device.
 -- a3623890-e5ec-4639-8770-ee477ac8ad06  World of Warcraft Gaming Mouse: Gold Edition
 insert into Devices(id, PhysID, Name, [Image], DeviceType, PluginDLL, Version) values(X'903862A3ECE539468770EE477AC8AD06', 'VID_1038&PID_1311', 'World of Warcraft Gaming Mouse: Gold Edition', X'89504E470D0A1A0A0000000D4948445200000001000000010802000000907753DE0000000C4944415478DA63F8FFFF3F0005FE02FE331295140000000049454E44AE426082', 0, NULL, 1);

@@ -118,19 +118,6 @@ namespace DriverCommunication
             nextActionListID = 1;
         }
 
-        /// <summary>
-        /// The steps of a closed action list, in the form of ExecutedSteps; null for an unknown id.
-        /// </summary>
-        public List<string> GetActionListSteps(uint id)
-        {
-            List<ActionStep> steps;
-            if (!actionLists.TryGetValue(id, out steps))
-            {
-                return null;
-            }
-            return steps.ConvertAll(step => step.ToString());
-        }
-
         private void AddStep(ActionStepKind kind, bool executeWithNext, params object[] values)
         {
             if (openActionList == null)
@@ -188,21 +175,6 @@ namespace DriverCommunication
         {
             SetEntry(handle, layer, page, hid, true, DeviceEntry.Link(firstHid));
             SetEntry(handle, layer, page, hid, false, DeviceEntry.Link(firstHid));
-        }
-
-        /// <summary>
-        /// What a key does, as written: "Sequence 3", "Direct 7:4 Press", "Layer 2",
-        /// "Layer 2 Leds 12:3" (bits on:off) or "Link 4"; null when nothing is set.
-        /// </summary>
-        public string GetDeviceEntry(uint handle, uint layer, uint page, uint hid, bool isPress)
-        {
-            HeldDevice dev = Find(handle);
-            DeviceEntry entry;
-            if (dev == null || !dev.Entries.TryGetValue(new EntryKey(layer, page, hid, isPress), out entry))
-            {
-                return null;
-            }
-            return entry.ToString();
         }
 
         private void SetEntry(uint handle, uint layer, uint page, uint hid, bool isPress, DeviceEntry entry)
@@ -350,12 +322,10 @@ namespace DriverCommunication
             public ActionStep(ActionStepKind kind, bool executeWithNext, object[] values)
             {
                 Kind = kind;
-                ExecuteWithNext = executeWithNext;
                 Values = values;
             }
 
             public ActionStepKind Kind { get; private set; }
-            public bool ExecuteWithNext { get; private set; }
             public object[] Values { get; private set; }
 
             public override string ToString()
@@ -445,24 +415,7 @@ namespace DriverCommunication
                 return new DeviceEntry { Kind = DeviceEntryKind.Link, First = firstHid };
             }
 
-            public override string ToString()
-            {
-                switch (Kind)
-                {
-                    case DeviceEntryKind.Sequence:
-                        return "Sequence " + First;
-                    case DeviceEntryKind.Direct:
-                        return string.Format(CultureInfo.InvariantCulture, "Direct {0}:{1} {2}", First, Second, Flag ? "Press" : "Release");
-                    case DeviceEntryKind.LayerChange:
-                        return Flag
-                            ? string.Format(CultureInfo.InvariantCulture, "Layer {0} Leds {1}:{2}", First, Second, Third)
-                            : "Layer " + First;
-                    default:
-                        return "Link " + First;
-                }
-            }
         }
-
         #endregion
     }
 }

@@ -368,19 +368,12 @@ namespace DriverCommunication
         #region Wireless and battery
 
         /// <summary>
-        /// What WoWWirelessGetBatteryParams reports as charger mode (0 unless set).
+        /// The charger is off (0) and the battery full (100).
         /// </summary>
-        public uint BatteryChargerMode { get; set; }
-
-        /// <summary>
-        /// What WoWWirelessGetBatteryParams reports as battery status (100, full, unless set).
-        /// </summary>
-        public uint BatteryStatus { get; set; }
-
         public void WoWWirelessGetBatteryParams(ref uint chargerState, ref uint batteryStatus)
         {
-            chargerState = BatteryChargerMode;
-            batteryStatus = BatteryStatus;
+            chargerState = 0;
+            batteryStatus = 100;
         }
 
         /// <summary>

@@ -84,8 +84,6 @@ namespace DriverCommunication
 
         private BusDriverWrapper()
         {
-            BatteryChargerMode = 0;
-            BatteryStatus = 100;
         }
 
         public static BusDriverWrapper BusDriverInstance

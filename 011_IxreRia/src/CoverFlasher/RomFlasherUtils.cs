@@ -135,8 +135,8 @@ namespace IxreRia.CoverFlasher
 
                 d.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
                     new System.Action( ()=>busDriver.Reconnect()));
-                upgradeHasFailed |= CheckIfUpgradeFailed();
             }
+            upgradeHasFailed = CheckIfUpgradeFailed();
 
             return upgradeHasFailed == false;
         }
@@ -160,9 +160,8 @@ namespace IxreRia.CoverFlasher
         }
 
         /// <summary>
-        /// Determines if the last upgrade has failed
-        /// If a upgrade has failed, it will return true for each device.
-        /// Use this method ONLY if HasOutdatedDevices returned false
+        /// Determines if the last upgrade has failed: true while a flashed device still reports
+        /// an outdated ROM.
         /// </summary>
         /// <returns></returns>
         private static bool CheckIfUpgradeFailed()

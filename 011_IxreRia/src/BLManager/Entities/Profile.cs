@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows;
 using IxreRia.Actions;
@@ -908,8 +907,8 @@ namespace IxreRia.BLManager.Entities
         #region Settings
 
         /// <summary>
-        /// The device settings are stored in Profiles.Settings by binary serialization; the
-        /// settings classes are marked [Serializable] for it.
+        /// The device settings (the engine's own or a plug-in's) are stored in Profiles.Settings
+        /// by binary serialization; the settings classes are marked [Serializable] for it.
         /// </summary>
         private static byte[] serializeSettings(object settings)
         {
@@ -929,52 +928,7 @@ namespace IxreRia.BLManager.Entities
         {
             using (MemoryStream ms = new MemoryStream(data))
             {
-                BinaryFormatter formatter = new BinaryFormatter();
-                formatter.Binder = new SettingsBinder();
-                return formatter.Deserialize(ms);
-            }
-        }
-
-        /// <summary>
-        /// Settings rows also arrive through imported profiles, so only the engine's own types,
-        /// colours and the basic system types are read back, as for action lists.
-        /// </summary>
-        private sealed class SettingsBinder : SerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                Type type = Type.GetType(typeName + ", " + assemblyName, false);
-                if (type == null || !IsAllowed(type))
-                    throw new SerializationException("Type not allowed: " + typeName);
-                return type;
-            }
-
-            private static bool IsAllowed(Type type)
-            {
-                if (type.IsArray)
-                    return IsAllowed(type.GetElementType());
-                if (typeof(Delegate).IsAssignableFrom(type))
-                    return false;
-                if (type.IsGenericType)
-                {
-                    foreach (Type argument in type.GetGenericArguments())
-                    {
-                        if (!IsAllowed(argument))
-                            return false;
-                    }
-                    type = type.GetGenericTypeDefinition();
-                }
-                if (type.Assembly == typeof(Profile).Assembly)
-                    return true;
-                if (type == typeof(System.Drawing.Color))
-                    return true;
-                if (type.Assembly == typeof(object).Assembly)
-                {
-                    if (type.FullName == "System.DelegateSerializationHolder")
-                        return false;
-                    return type.Namespace == "System" || type.Namespace == "System.Collections.Generic";
-                }
-                return false;
+                return new BinaryFormatter().Deserialize(ms);
             }
         }
 

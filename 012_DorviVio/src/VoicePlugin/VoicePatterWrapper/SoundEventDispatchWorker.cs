@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using DorviVio.ZScript.VoicePatterWrapper;
-using Utilities;
 
 namespace VoicePlugin.VoicePatterWrapper
 {
@@ -39,15 +38,7 @@ namespace VoicePlugin.VoicePatterWrapper
                 EventHandler<ReceiveDataEventArgs> handler = OnReceiveData;
                 if (handler != null)
                 {
-                    // A failing listener is logged, so the others keep receiving.
-                    try
-                    {
-                        handler(this, new ReceiveDataEventArgs(data));
-                    }
-                    catch (Exception ex)
-                    {
-                        LogWriter.LogSystem(ex.ToString());
-                    }
+                    handler(this, new ReceiveDataEventArgs(data));
                 }
             }
             e.Cancel = CancellationPending;

@@ -73,8 +73,6 @@ namespace DorviVio.ZScript.VoicePatterWrapper
         private readonly Dictionary<ZVoicePatternCommand, double> bestInaccuracy = new Dictionary<ZVoicePatternCommand, double>();
         private readonly Dictionary<ZVoicePatternCommand, int> bestFrame = new Dictionary<ZVoicePatternCommand, int>();
         private readonly List<double[]> heard = new List<double[]>();
-        private readonly byte[] frame = new byte[WaveMatch.DefaultBytesPerFrame];
-        private int frameFilled;
         private int currentFrame;
         private ZVoicePatternCommand ignoredCommand;
         private List<short[]> recording;
@@ -148,24 +146,12 @@ namespace DorviVio.ZScript.VoicePatterWrapper
             List<ZVoicePatternCommand> detected = new List<ZVoicePatternCommand>();
             lock (sync)
             {
-                byte[] data = e.ToByteArr();
                 if (recording != null)
                 {
                     recording.Add(e.ToShort());
                 }
-                int offset = 0;
-                while (offset < data.Length)
-                {
-                    int count = Math.Min(frame.Length - frameFilled, data.Length - offset);
-                    Array.Copy(data, offset, frame, frameFilled, count);
-                    frameFilled += count;
-                    offset += count;
-                    if (frameFilled == frame.Length)
-                    {
-                        frameFilled = 0;
-                        ProcessFrame(WaveMatch.ConvertWave(frame), detected);
-                    }
-                }
+                // The capture buffer hands on whole frames.
+                ProcessFrame(WaveMatch.ConvertWave(e.ToByteArr()), detected);
             }
             foreach (ZVoicePatternCommand command in detected)
             {
