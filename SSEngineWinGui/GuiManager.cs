@@ -5,6 +5,7 @@ using IxreRia;
 using IxreRia.BLManager;
 using IxreRia.DownloaderDB;
 using IxreRia.DownloaderEngine;
+using Localization;
 
 namespace SSEngineWinGui
 {
@@ -24,8 +25,6 @@ namespace SSEngineWinGui
         /// Raised when the settings dialog is closed with OK; the program stores both values.
         /// </summary>
         public delegate void SettingsSavedEventHandler(bool autoCheckUpdates, int guiState);
-
-        private const string Caption = "RenmeRia";
 
         /// <summary>
         /// Raised when the main window has closed.
@@ -188,13 +187,14 @@ namespace SSEngineWinGui
                     break;
             }
 
+            string caption = new LString("{2483edc6-78eb-44c9-ab4f-2f0c563589e7}", "RenmeRia").Translated;
             MessageBoxResult result = MessageBoxResult.OK;
             Application.Current.Dispatcher.Invoke((Action)(() =>
             {
                 if (owner != null && owner.IsVisible)
-                    result = MessageBox.Show(owner, message, Caption, button, icon);
+                    result = MessageBox.Show(owner, message, caption, button, icon);
                 else
-                    result = MessageBox.Show(message, Caption, button, icon);
+                    result = MessageBox.Show(message, caption, button, icon);
             }));
 
             switch (result)
@@ -224,15 +224,15 @@ namespace SSEngineWinGui
                 bool? found = UpdateClient.NewUpdateAvailable(manual);
                 if (found == true)
                 {
-                    if (ShowResultMessageBoxFromOtherThread("A new version of the program is available. Download and install it now?", WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Asterisk) == WPFMessageBoxResult.Yes)
+                    if (ShowResultMessageBoxFromOtherThread(new LString("{17595a81-1f6f-4777-b004-08e403ed2257}", "A new version of the program is available. Download and install it now?").Translated, WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Asterisk) == WPFMessageBoxResult.Yes)
                     {
                         if (!UpdateClient.DownloadAndApplyUpdate((progress, operation) => true))
-                            ShowResultMessageBoxFromOtherThreadError("The update could not be downloaded or started.");
+                            ShowResultMessageBoxFromOtherThreadError(new LString("{11895dcd-095b-40ae-ac8f-3ee4e49a0ad6}", "The update could not be downloaded or started.").Translated);
                     }
                 }
                 else if (manual)
                 {
-                    ShowResultMessageBoxFromOtherThread("The program is up to date.");
+                    ShowResultMessageBoxFromOtherThread(new LString("{66c5783e-59c7-434f-aa01-dbef84e27c8c}", "The program is up to date.").Translated);
                 }
 
                 if (callback != null)
@@ -254,20 +254,20 @@ namespace SSEngineWinGui
                 bool? found = DBUpdateClient.NewUpdateAvailable(manual);
                 if (found == true)
                 {
-                    if (showMessageBox(owner, "Database updates are available. Download them now? The program restarts afterwards.", WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Asterisk) == WPFMessageBoxResult.Yes)
+                    if (showMessageBox(owner, new LString("{4f1bb68b-e685-463a-9bd5-660dbb84c601}", "Database updates are available. Download them now? The program restarts afterwards.").Translated, WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Asterisk) == WPFMessageBoxResult.Yes)
                     {
                         if (DBUpdateClient.DownloadUpdate((progress, operation) => true))
                             Application.Current.Dispatcher.Invoke((Action)DBUpdateClient.Reboot);
                         else
-                            showMessageBox(owner, "The database updates could not be downloaded.", WPFMessageBoxButtons.OK, WPFMessageBoxImage.Hand);
+                            showMessageBox(owner, new LString("{daf28429-beee-4ac0-9956-4904c5cfcb4f}", "The database updates could not be downloaded.").Translated, WPFMessageBoxButtons.OK, WPFMessageBoxImage.Hand);
                     }
                 }
                 else if (manual)
                 {
                     if (found == false)
-                        showMessageBox(owner, "The database is up to date.", WPFMessageBoxButtons.OK, WPFMessageBoxImage.Asterisk);
+                        showMessageBox(owner, new LString("{9cbd41af-a92e-40f4-9827-552f791f67d9}", "The database is up to date.").Translated, WPFMessageBoxButtons.OK, WPFMessageBoxImage.Asterisk);
                     else
-                        showMessageBox(owner, "The update server could not be reached.", WPFMessageBoxButtons.OK, WPFMessageBoxImage.Alert);
+                        showMessageBox(owner, new LString("{4638d3ed-c363-41dd-9fa3-aff86821c388}", "The update server could not be reached.").Translated, WPFMessageBoxButtons.OK, WPFMessageBoxImage.Alert);
                 }
             });
             thread.IsBackground = true;

@@ -6,6 +6,7 @@ using ISSPlugin;
 using IxreRia;
 using IxreRia.BLManager;
 using IxreRia.BLManager.Entities;
+using Localization;
 using Microsoft.Win32;
 
 namespace SSEngineWinGui
@@ -16,8 +17,6 @@ namespace SSEngineWinGui
     /// </summary>
     public partial class MainWindow : Window
     {
-        private const string ExportFilter = "Profile set (*.set)|*.set|All files (*.*)|*.*";
-
         /// <summary>
         /// The selected set, loaded for the selected device: its Profile is what the editors edit.
         /// </summary>
@@ -89,7 +88,7 @@ namespace SSEngineWinGui
             {
                 ProfileInfoStruct info = (ProfileInfoStruct)item.Tag;
                 bool active = BLManager.DriverProfile != null && BLManager.DriverProfile.ID == info.ID;
-                item.Content = active ? info.Name + "  (active)" : info.Name;
+                item.Content = active ? string.Format(new LString("{cbe42d7e-d623-4c2e-aee9-6962270a007c}", "{0}  (active)").Translated, info.Name) : info.Name;
             }
         }
 
@@ -244,7 +243,7 @@ namespace SSEngineWinGui
             if (editedSet.Profile.State != ProfileStateEnum.Default)
                 return true;
 
-            GuiManager.ShowResultMessageBoxFromOtherThread("This profile set comes with the program and cannot be changed. Copy it and change the copy.");
+            GuiManager.ShowResultMessageBoxFromOtherThread(new LString("{0d5cf925-8ebc-4b9d-8dfb-192277657be6}", "This profile set comes with the program and cannot be changed. Copy it and change the copy.").Translated);
             return false;
         }
 
@@ -256,7 +255,7 @@ namespace SSEngineWinGui
         {
             if (!editedSet.Save())
             {
-                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be saved.");
+                GuiManager.ShowResultMessageBoxFromOtherThreadError(new LString("{86d51d26-9a08-414a-b874-11f1051b781f}", "The profile set could not be saved.").Translated);
                 return false;
             }
 
@@ -282,7 +281,7 @@ namespace SSEngineWinGui
         private string setName()
         {
             string name = setNameBox.Text.Trim();
-            return name == "" ? "New profile set" : name;
+            return name == "" ? new LString("{b7131a22-0d51-410b-9bd4-04d9df322e79}", "New profile set").Translated : name;
         }
 
         private void activateButton_Click(object sender, RoutedEventArgs e)
@@ -306,7 +305,7 @@ namespace SSEngineWinGui
             if (set.Save())
                 fillLists(set.ID);
             else
-                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be created.");
+                GuiManager.ShowResultMessageBoxFromOtherThreadError(new LString("{1a137712-77e3-4163-af50-247723ec4912}", "The profile set could not be created.").Translated);
         }
 
         private void copyButton_Click(object sender, RoutedEventArgs e)
@@ -320,7 +319,7 @@ namespace SSEngineWinGui
             if (copyId != Guid.Empty)
                 fillLists(copyId);
             else
-                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be copied.");
+                GuiManager.ShowResultMessageBoxFromOtherThreadError(new LString("{d6ebb361-3ab9-4a80-8606-0836290e0dc2}", "The profile set could not be copied.").Translated);
         }
 
         private void renameButton_Click(object sender, RoutedEventArgs e)
@@ -334,7 +333,7 @@ namespace SSEngineWinGui
             if (set.Save())
                 fillLists(setId);
             else
-                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be renamed.");
+                GuiManager.ShowResultMessageBoxFromOtherThreadError(new LString("{6939838f-2086-4d98-9740-6ee807fd114c}", "The profile set could not be renamed.").Translated);
         }
 
         private void deleteButton_Click(object sender, RoutedEventArgs e)
@@ -343,13 +342,13 @@ namespace SSEngineWinGui
             if (setId == Guid.Empty)
                 return;
 
-            if (GuiManager.ShowResultMessageBoxFromOtherThread("Delete the profile set " + setNameBox.Text + "?", WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Alert) != WPFMessageBoxResult.Yes)
+            if (GuiManager.ShowResultMessageBoxFromOtherThread(string.Format(new LString("{ad18e605-3cf7-46ac-b7f7-b3554b1de239}", "Delete the profile set {0}?").Translated, setNameBox.Text), WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Alert) != WPFMessageBoxResult.Yes)
                 return;
 
             if (MasterProfile.Delete(setId))
                 fillLists(Guid.Empty);
             else
-                GuiManager.ShowResultMessageBoxFromOtherThreadError("The profile set could not be deleted. Sets that come with the program cannot be deleted.");
+                GuiManager.ShowResultMessageBoxFromOtherThreadError(new LString("{b5f9c84c-3807-434c-aef8-e1bf1f07ef1e}", "The profile set could not be deleted. Sets that come with the program cannot be deleted.").Translated);
         }
 
         private void exportButton_Click(object sender, RoutedEventArgs e)
@@ -359,7 +358,7 @@ namespace SSEngineWinGui
                 return;
 
             SaveFileDialog dialog = new SaveFileDialog();
-            dialog.Filter = ExportFilter;
+            dialog.Filter = new LString("{0bdc2d6f-49ef-4929-868d-15cf8ffda603}", "Profile set (*.set)|*.set|All files (*.*)|*.*").Translated;
             dialog.FileName = setNameBox.Text;
             if (dialog.ShowDialog(this) == true)
                 File.WriteAllBytes(dialog.FileName, MasterProfile.Export(setId));
@@ -368,7 +367,7 @@ namespace SSEngineWinGui
         private void importButton_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog dialog = new OpenFileDialog();
-            dialog.Filter = ExportFilter;
+            dialog.Filter = new LString("{0bdc2d6f-49ef-4929-868d-15cf8ffda603}", "Profile set (*.set)|*.set|All files (*.*)|*.*").Translated;
             if (dialog.ShowDialog(this) != true)
                 return;
 
@@ -376,7 +375,7 @@ namespace SSEngineWinGui
             if (MasterProfile.Import(File.ReadAllBytes(dialog.FileName), out setId))
                 fillLists(setId);
             else
-                GuiManager.ShowResultMessageBoxFromOtherThreadError("The file could not be imported.");
+                GuiManager.ShowResultMessageBoxFromOtherThreadError(new LString("{8046ad75-aaee-45d6-b592-bba4d8a72037}", "The file could not be imported.").Translated);
         }
 
         #endregion << Profile sets >>

@@ -1,3 +1,4 @@
+// Stand-in for the device driver layer: action lists, recorded and executed step by step, and key-table entries.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+// Stand-in for the device driver layer: the boards' function keys and macros, and the mice's on-board mappings.
 using System;
 using System.Collections.Generic;
 using DriverCommunication.ActionMemmory;

@@ -1,3 +1,4 @@
+// Stand-in for the device driver layer: the driver's delegates, event arguments and enums.
 using System;
 using System.Collections.Generic;
 

@@ -1,3 +1,4 @@
+// Stand-in for the device driver layer: a device's hardware id, parsed from and made into its string form.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+// Stand-in for the device driver layer: the ids and contents of the boards' function keys.
 using System;
 using System.Collections.Generic;
 using DriverCommunication.ActionMemmory;
