@@ -22,7 +22,8 @@ namespace RenmeRia.Tests
             create table ProfileActions(id uniqueidentifier, ProfileID uniqueidentifier);
             create table ProfileMappings(id uniqueidentifier, ProfileID uniqueidentifier);
             create table MasterProfiles(id uniqueidentifier PRIMARY KEY, Name nvarchar(50), State int, Version int NOT NULL DEFAULT 0);
-            create table MasterProfileProfiles(MasterProfileID uniqueidentifier, ProfileID uniqueidentifier);";
+            create table MasterProfileProfiles(MasterProfileID uniqueidentifier, ProfileID uniqueidentifier);
+            create table Hotkeys(id uniqueidentifier PRIMARY KEY, Layer int, Position int, ActionID uniqueidentifier, ActionGUID uniqueidentifier);";
 
         static void Device(string db, Guid id, string name, int version)
         {

@@ -31,7 +31,7 @@ namespace RenmeRia.Tests
         static readonly string[] SyncedTables =
         {
             "Devices", "DeviceAlternators", "DeviceActions", "DeviceHotspots", "DeviceMappings", "CustomDeviceData",
-            "Profiles", "ProfileAlternators", "ProfileActions", "ProfileMappings", "MasterProfiles", "MasterProfileProfiles"
+            "Profiles", "ProfileAlternators", "ProfileActions", "ProfileMappings", "MasterProfiles", "MasterProfileProfiles", "Hotkeys"
         };
 
         static string Sql
@@ -100,6 +100,22 @@ namespace RenmeRia.Tests
             plugins.Sort(StringComparer.Ordinal);
             Assert.Equal(plugins, Rows(dbm, "select PhysID, PluginDLL from Devices where PluginDLL is not null"));
 
+            // The devices the engine's own code handles by hardware id: the board, those with a
+            // built-in detector, and the two mice BLManager reads on connect.
+            foreach (DeviceHID id in new[] { BusDriverWrapper.zBoardPID2, BusDriverWrapper.zApexRawPID, BusDriverWrapper.zApexPID, BusDriverWrapper.zGW2KBPID,
+                BusDriverWrapper.zMSIGT70, BusDriverWrapper.zMSIGT60, BusDriverWrapper.zMSIGE60, BusDriverWrapper.zMSIGE70, BusDriverWrapper.zMSIGE60C,
+                BusDriverWrapper.zMSIGE70C, BusDriverWrapper.zMSIGS70, BusDriverWrapper.zMSIGS60, BusDriverWrapper.zMSIGT72, BusDriverWrapper.zMLGSensei, BusDriverWrapper.zD3PID })
+            {
+                Assert.Equal(1L, dbm.ExecuteScalar("select count(*) from Devices where PhysID = @phys", new[] { P("@phys", id.MakeHardwareSID()) }));
+            }
+
+            // The board's function keys: a hotkey hotspot on page 7 for the HID of each position
+            // (144 to 151), and a Hotkeys row for each position in each of the three layers.
+            Assert.Equal(Enumerable.Range(144, 8).Select(hid => hid + "|7").ToList(), Rows(dbm, @"
+                select dh.[Key], dh.[Page] from DeviceHotspots dh inner join Devices d on d.id = dh.DeviceID
+                where d.PhysID = @phys and dh.IsHotKey = 1", P("@phys", BusDriverWrapper.zBoardPID2.MakeHardwareSID())));
+            Assert.Equal(Enumerable.Range(0, 24).Select(i => i / 8 + "|" + i % 8).ToList(), Rows(dbm, "select Layer, Position from Hotkeys"));
+
             // Each control FreeConstants names is a hotspot of the FREE, mapped on the device and
             // in its default profile.
             string free = BusDriverWrapper.zFREEPID.MakeHardwareSID();
@@ -151,13 +167,25 @@ namespace RenmeRia.Tests
 
             DBUtils.DBUtils.UpdateUserDatabase(template, user);
 
-            Assert.Equal(24, Versions(user).Count);
+            Assert.Equal(69, Versions(user).Count);
             Assert.Equal(Versions(template), Versions(user));
             DBManager templateDbm = new DBManager(template), userDbm = new DBManager(user);
             foreach (string table in SyncedTables)
             {
                 Assert.Equal(Rows(templateDbm, "select * from " + table), Rows(userDbm, "select * from " + table));
             }
+
+            // A later sync brings back a function key the user database lacks and keeps the
+            // macro of a key it has.
+            var macro = Guid.NewGuid();
+            TestDb.Exec(user, "update Hotkeys set ActionGUID = @g where Layer = 1 and Position = 2", P("@g", macro));
+            TestDb.Exec(user, "delete from Hotkeys where Layer = 2 and Position = 7");
+
+            DBUtils.DBUtils.UpdateUserDatabase(template, user);
+
+            Assert.Equal(24L, TestDb.Scalar(user, "select count(*) from Hotkeys"));
+            Assert.Equal(1L, TestDb.Scalar(user, "select count(*) from Hotkeys where Layer = 2 and Position = 7"));
+            Assert.Equal(macro, TestDb.Scalar(user, "select ActionGUID from Hotkeys where Layer = 1 and Position = 2"));
         }
     }
 }

@@ -980,10 +980,29 @@ namespace DBUtils
             var mprofilesZip = baseDBUtils.RetrieveMasterProfiles(masterProfileVersions);
             userDBUtils.StoreMasterProfiles(mprofilesZip);
 
+            userDBUtils.storeMissingHotkeys(baseDBUtils);
 
             // Runs after the stores so that items just copied in are also compared against the
             // base list.
             cleanRemovedItems(baseDBUtils, userDBUtils, baseDBPath);
+        }
+
+        /// <summary>
+        /// Adds the base's function keys (Hotkeys) at the layers and positions the user database
+        /// lacks; keys the user has keep their macros.
+        /// </summary>
+        private void storeMissingHotkeys(DBUtils baseDBUtils)
+        {
+            var drd = (DbDataReader)baseDBUtils.DBM.ExecuteReader("select id, Layer, Position from Hotkeys");
+            while (drd.Read())
+            {
+                DBM.ExecuteNonQuery(@"
+                    insert into Hotkeys(id, Layer, Position)
+                    select @id, @layer, @position
+                    where not exists (select 1 from Hotkeys where Layer = @layer and Position = @position)",
+                    new[] { new SQLiteParameter("@id", drd["id"]), new SQLiteParameter("@layer", drd["Layer"]), new SQLiteParameter("@position", drd["Position"]) });
+            }
+            drd.Close();
         }
 
         /// <summary>
