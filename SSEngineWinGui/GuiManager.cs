@@ -1,11 +1,15 @@
 using System;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 using IxreRia;
 using IxreRia.BLManager;
+using IxreRia.CoverFlasher;
 using IxreRia.DownloaderDB;
 using IxreRia.DownloaderEngine;
+using IxreRia.FirmwareFlasher;
 using Localization;
+using Statistics = IxreRia.BLManager.Entities.Statistics;
 
 namespace SSEngineWinGui
 {
@@ -52,6 +56,9 @@ namespace SSEngineWinGui
             Instance = this;
             BLManager.OnShowResultMessageBoxFromOtherThreadEvent += ShowResultMessageBoxFromOtherThread;
             BLManager.OnShowResultMessageBoxFromOtherThreadEvent2 += ShowResultMessageBoxFromOtherThread;
+            BLManager.ComsManager.OnStatisticsFinished += ComsManager_OnStatisticsFinished;
+            FlasherUtils.OnCheckFirmware += FlasherUtils_OnCheckFirmware;
+            RomFlasherUtils.OnCheckFirmware += RomFlasherUtils_OnCheckFirmware;
         }
 
         /// <summary>
@@ -275,5 +282,106 @@ namespace SSEngineWinGui
         }
 
         #endregion << Updates >>
+
+        #region << Statistics >>
+
+        /// <summary>
+        /// Starts recording statistics; the engine ends the recording itself after ten minutes.
+        /// </summary>
+        public void StartStatistics()
+        {
+            Statistics.StartStatistics();
+            if (OnStatisticsStatusChange != null)
+                OnStatisticsStatusChange(true);
+        }
+
+        /// <summary>
+        /// Raised by the engine when a recording ends, on the stop's thread or, when its timer ends
+        /// it, on a thread of its own. On the GUI thread, before the stop returns, the recorded
+        /// events are stored as one statistics session and the listeners learn that recording
+        /// stopped.
+        /// </summary>
+        private void ComsManager_OnStatisticsFinished(object sender, IxreRia.CommunicationsManager.CommunicationsManager.StatisticsFinishedEventArgs e)
+        {
+            Application.Current.Dispatcher.Invoke((Action)(() =>
+            {
+                if (e.StatisticsData != null)
+                {
+                    Statistics statistics = new Statistics();
+                    statistics.Data = e.StatisticsData;
+                    statistics.Save();
+                }
+                if (OnStatisticsStatusChange != null)
+                    OnStatisticsStatusChange(false);
+            }));
+        }
+
+        #endregion << Statistics >>
+
+        #region << Firmware >>
+
+        private static readonly object flasherBusy = new object();
+        private static readonly object romFlasherBusy = new object();
+
+        /// <summary>
+        /// Raised by the engine when a connected keyboard has outdated firmware.
+        /// </summary>
+        private static void FlasherUtils_OnCheckFirmware(object sender, EventArgs e)
+        {
+            offerFirmware(flasherBusy, (dispatcher, error) => FlasherUtils.FlashFirmware((progress, operation, message) =>
+            {
+                if (operation == FlasherUtils.Operations.Error)
+                    error(message);
+                return true;
+            }, dispatcher));
+        }
+
+        /// <summary>
+        /// Raised by the engine when a connected device has an outdated cover ROM.
+        /// </summary>
+        private static void RomFlasherUtils_OnCheckFirmware(object sender, EventArgs e)
+        {
+            offerFirmware(romFlasherBusy, (dispatcher, error) => RomFlasherUtils.FlashFirmware((progress, operation, message) =>
+            {
+                if (operation == RomFlasherUtils.Operations.Error)
+                    error(message);
+                return true;
+            }, dispatcher));
+        }
+
+        /// <summary>
+        /// Asks the user on a background thread whether to update the firmware and, on yes, runs
+        /// the flash there; the flasher reconnects the devices through the GUI's dispatcher, and
+        /// the last error it reports is shown if it fails. While a flasher's offer runs, further
+        /// checks of the same flasher, such as those of the flash's own reconnect, are skipped.
+        /// </summary>
+        private static void offerFirmware(object busy, Func<Dispatcher, Action<string>, bool> flash)
+        {
+            Dispatcher dispatcher = Application.Current.Dispatcher;
+            Thread thread = new Thread(() =>
+            {
+                if (!Monitor.TryEnter(busy))
+                    return;
+                try
+                {
+                    if (ShowResultMessageBoxFromOtherThread(new LString("{093ca36d-5993-4f6a-9f14-3348a1909784}", "A connected device has outdated firmware. Update it now? Keep the device connected until the update ends.").Translated, WPFMessageBoxButtons.YesNo, WPFMessageBoxImage.Alert) != WPFMessageBoxResult.Yes)
+                        return;
+
+                    string error = null;
+                    if (flash(dispatcher, message => error = message))
+                        ShowResultMessageBoxFromOtherThread(new LString("{6cfb2020-8d0b-4e68-9549-fed701b4167b}", "The firmware was updated.").Translated);
+                    else
+                        ShowResultMessageBoxFromOtherThreadError(error ?? new LString("{2296b9a9-80c8-4766-863a-86363aa8a693}", "The firmware could not be updated.").Translated);
+                }
+                finally
+                {
+                    Monitor.Exit(busy);
+                }
+            });
+            thread.IsBackground = true;
+            thread.Start();
+        }
+
+        #endregion << Firmware >>
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using ISSPlugin;
@@ -23,6 +24,7 @@ namespace SSEngineWinGui
         private MasterProfile editedSet;
         private ISSSettingsEditor settingsEditor;
         private ISSEditor triggerEditor;
+        private ISSHardwareProfiles hardwareProfiles;
         private bool filling;
 
         public MainWindow()
@@ -30,6 +32,9 @@ namespace SSEngineWinGui
             InitializeComponent();
             BLManager.OnReloadDeviceListEvent += BLManager_OnReloadDeviceListEvent;
             Closed += (s, e) => BLManager.OnReloadDeviceListEvent -= BLManager_OnReloadDeviceListEvent;
+            GuiManager.Instance.OnStatisticsStatusChange += GuiManager_OnStatisticsStatusChange;
+            Closed += (s, e) => GuiManager.Instance.OnStatisticsStatusChange -= GuiManager_OnStatisticsStatusChange;
+            GuiManager_OnStatisticsStatusChange(Statistics.CheckIsRecordingState());
             fillLists(BLManager.DriverProfile == null ? Guid.Empty : BLManager.DriverProfile.ID);
         }
 
@@ -40,6 +45,29 @@ namespace SSEngineWinGui
         {
             Dispatcher.BeginInvoke((System.Action)(() => fillLists(selectedSetId())));
         }
+
+        #region << Statistics >>
+
+        /// <summary>
+        /// Raised by GuiManager, on the GUI thread, when statistics recording starts or ends.
+        /// </summary>
+        private void GuiManager_OnStatisticsStatusChange(bool newStatus)
+        {
+            statisticsButton.Content = newStatus ? new LString("{e47576bc-015b-4c4b-b7b7-12a433bbeeff}", "Stop statistics").Translated : new LString("{dc503a70-8550-499d-a591-a741b7632dd5}", "Start statistics").Translated;
+        }
+
+        /// <summary>
+        /// Stops the running recording, which the engine hands to GuiManager to store, or starts one.
+        /// </summary>
+        private void statisticsButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (Statistics.CheckIsRecordingState())
+                Statistics.FinishStatistics();
+            else
+                GuiManager.Instance.StartStatistics();
+        }
+
+        #endregion << Statistics >>
 
         #region << Lists >>
 
@@ -140,10 +168,13 @@ namespace SSEngineWinGui
             editedSet = null;
             settingsEditor = null;
             triggerEditor = null;
+            hardwareProfiles = null;
             settingsHost.Content = null;
             triggerHost.Content = null;
             saveButton.IsEnabled = false;
             triggersPanel.Visibility = Visibility.Collapsed;
+            hardwarePanel.Visibility = Visibility.Collapsed;
+            appsBox.Text = "";
 
             Guid setId = selectedSetId();
             if (setId == Guid.Empty || devicesList.SelectedItem == null)
@@ -151,6 +182,7 @@ namespace SSEngineWinGui
 
             DeviceInfoStruct device = (DeviceInfoStruct)devicesList.SelectedItem;
             editedSet = new MasterProfile(setId, device.ID);
+            appsBox.Text = string.Join(Environment.NewLine, editedSet.ActivationApps);
 
             ISSPlugin.ISSPlugin plugin;
             if (!BLManager.Plugins.TryGetValue(device.PhysicalID, out plugin))
@@ -163,6 +195,13 @@ namespace SSEngineWinGui
                 settingsHost.Content = editor;
                 editor.Load(editedSet.Profile.Settings);
                 editor.OnStateChange += (s, e) => saveButton.IsEnabled = editor.IsEdited() && editor.IsValidSaveState();
+                hardwareProfiles = plugin as ISSHardwareProfiles;
+                if (hardwareProfiles != null)
+                {
+                    hardwarePanel.Visibility = Visibility.Visible;
+                    hardwareProfileBox.ItemsSource = BLManager.SenseiProfileNames;
+                    hardwareProfileBox.SelectedIndex = 0;
+                }
             }
 
             ISSEditor trigEditor = plugin.GetEditor();
@@ -191,6 +230,30 @@ namespace SSEngineWinGui
                 settingsEditor.Load(editedSet.Profile.Settings);
                 saveButton.IsEnabled = false;
             }
+        }
+
+        /// <summary>
+        /// Shows the device's own profile of the chosen number (BLManager.SenseiProfileNames, read
+        /// from the device on connect) in the settings editor.
+        /// </summary>
+        private void readButton_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                settingsEditor.Load(hardwareProfiles.GetProfileSettings((int)hardwareProfileBox.SelectedValue));
+            }
+            catch (Exception)
+            {
+                GuiManager.ShowResultMessageBoxFromOtherThreadError(new LString("{4e99cc06-85b0-4b00-bb30-7939da38647f}", "The on-board profile could not be read from the device.").Translated);
+            }
+        }
+
+        /// <summary>
+        /// Writes the settings the editor holds into the device's own profile of the chosen number.
+        /// </summary>
+        private void writeButton_Click(object sender, RoutedEventArgs e)
+        {
+            hardwareProfiles.SetProfileSettings((int)hardwareProfileBox.SelectedValue, settingsEditor.Save());
         }
 
         private void updateAddTrigger()
@@ -334,6 +397,20 @@ namespace SSEngineWinGui
                 fillLists(setId);
             else
                 GuiManager.ShowResultMessageBoxFromOtherThreadError(new LString("{6939838f-2086-4d98-9740-6ee807fd114c}", "The profile set could not be renamed.").Translated);
+        }
+
+        /// <summary>
+        /// Stores the programs, one file name a line, whose coming to the foreground switches to
+        /// the set (ApplicationActivationDetector).
+        /// </summary>
+        private void appsButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (editedSet == null)
+                return;
+
+            editedSet.ActivationApps = appsBox.Text.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(app => app.Trim()).Where(app => app != "").ToList();
+            if (!editedSet.Save())
+                GuiManager.ShowResultMessageBoxFromOtherThreadError(new LString("{86d51d26-9a08-414a-b874-11f1051b781f}", "The profile set could not be saved.").Translated);
         }
 
         private void deleteButton_Click(object sender, RoutedEventArgs e)
