@@ -9,7 +9,6 @@ namespace PluginAbstract
         {
             GenericName = genericName;
             TimeStamp = timeStamp;
-            HardwareID = hardwareId;
             HID = hid;
             Page = page;
             IsPress = isPress;
@@ -17,7 +16,6 @@ namespace PluginAbstract
 
         public string GenericName { get; }
         public int TimeStamp { get; }
-        public string HardwareID { get; }
         public int HID { get; }
         public int Page { get; }
         public bool IsPress { get; }

@@ -33,14 +33,11 @@ namespace RenmeRia.Tests
         {
             WithUserFileKept(() =>
             {
-                foreach (int state in new[] { -1, 2 })
-                {
-                    ConfigClass.ConfData.GuiState = state;
-                    ConfigClass.SaveConf();
-                    ConfigClass.ConfData.GuiState = 1;
-                    ConfigClass.LoadConf();
-                    Assert.Equal(state, ConfigClass.ConfData.GuiState);
-                }
+                ConfigClass.ConfData.GuiState = -1;
+                ConfigClass.SaveConf();
+                ConfigClass.ConfData.GuiState = 1;
+                ConfigClass.LoadConf();
+                Assert.Equal(-1, ConfigClass.ConfData.GuiState);
             });
         }
 

@@ -25,7 +25,7 @@ namespace RenmeRia.Tests
             create table MasterProfileProfiles(MasterProfileID uniqueidentifier, ProfileID uniqueidentifier);
             create table Hotkeys(id uniqueidentifier PRIMARY KEY, Layer int, Position int, ActionID uniqueidentifier, ActionGUID uniqueidentifier);";
 
-        static void Device(string db, Guid id, string name, int version)
+        internal static void Device(string db, Guid id, string name, int version)
         {
             TestDb.Exec(db, "insert into Devices(id, Name, Version) values(@id, @n, @v)",
                 new SQLiteParameter("@id", id), new SQLiteParameter("@n", name), new SQLiteParameter("@v", version));

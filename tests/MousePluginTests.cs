@@ -55,7 +55,7 @@ namespace RenmeRia.Tests
         /// <summary>
         /// Plugs in the mice, runs the test and unplugs them.
         /// </summary>
-        static void WithDevices(System.Action<uint[]> test, params string[] hardwareIDs)
+        internal static void WithDevices(System.Action<uint[]> test, params string[] hardwareIDs)
         {
             BusDriverWrapper.InitializeBusDriver();
             uint[] handles = hardwareIDs.Select(id => Driver.AddDevice(id)).ToArray();

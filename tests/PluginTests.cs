@@ -50,27 +50,10 @@ namespace RenmeRia.Tests
             return Driver.LastParams.TryGetValue(call, out args) ? args : null;
         }
 
-        /// <summary>
-        /// Runs a test with a device plugged into the connected driver, and unplugs it after.
-        /// </summary>
-        static void WithDevice(string hardwareID, System.Action test)
-        {
-            BusDriverWrapper.InitializeBusDriver();
-            uint handle = Driver.AddDevice(hardwareID);
-            try
-            {
-                test();
-            }
-            finally
-            {
-                Driver.RemoveDevice(handle);
-            }
-        }
-
         [Fact]
         public void WoWWireless_DetectorSendsSettingsOrDefaultsToConnectedDevice()
         {
-            WithDevice(WoWWirelessID, () =>
+            MousePluginTests.WithDevices(handles =>
             {
                 var plugin = Join(new WoW.Plugin(), WoWWirelessID);
 
@@ -80,7 +63,7 @@ namespace RenmeRia.Tests
                 var defaults = new WoW.MousePluginSettings();
                 sent = Feed(plugin, null, "WoWWirelessSetParams");
                 Assert.Equal(new object[] { defaults.CPI1, defaults.CPI2, defaults.LedIntensity, defaults.LedPulsation, defaults.PollingRate, defaults.LiftDistance, false }, sent);
-            });
+            }, WoWWirelessID);
         }
 
         [Fact]

@@ -36,12 +36,6 @@ namespace RenmeRia.Tests
 
             public bool DownloadDatabaseUpdate() { return DBUpdateClient.DownloadUpdate((progress, operation) => true); }
 
-            public bool? NewProgramUpdateAvailable(int[] current)
-            {
-                UpdateClient.SetCurrentVersion(current);
-                return UpdateClient.NewUpdateAvailable(true);
-            }
-
             /// <summary>
             /// NewUpdateAvailable reads BLManager.TestModeEnabled, and BLManager does not load
             /// under Mono (WPF): the version it finds is set here as it sets it.
@@ -76,19 +70,13 @@ namespace RenmeRia.Tests
             StartServer("UpdateServer.exe \"" + db + "\" " + port + " \"" + folder + "\"");
         }
 
-        static void Device(string db, Guid id, int version)
-        {
-            TestDb.Exec(db, "insert into Devices(id, Name, Version) values(@id, 'd', @v)",
-                new SQLiteParameter("@id", id), new SQLiteParameter("@v", version));
-        }
-
         [Fact]
         public void DatabaseUpdateBringsNewerAndNewDevicesIntoTheUserDatabase()
         {
             Guid known = Guid.NewGuid(), added = Guid.NewGuid();
             var serverDb = TestDb.Create(DBUtilsTests.Schema);
-            Device(serverDb, known, 2);
-            Device(serverDb, added, 1);
+            DBUtilsTests.Device(serverDb, known, "d", 2);
+            DBUtilsTests.Device(serverDb, added, "d", 1);
             StartServer(serverDb, Path.GetTempPath());
 
             // DownloadUpdate writes into the user database under ApplicationData.
@@ -96,7 +84,7 @@ namespace RenmeRia.Tests
             var userDb = DBManager.getDatabaseFile();
             Directory.CreateDirectory(Path.GetDirectoryName(userDb));
             TestDb.Exec(userDb, DBUtilsTests.Schema);
-            Device(userDb, known, 1);
+            DBUtilsTests.Device(userDb, known, "d", 1);
             var clients = ClientsPointedAtPort();
             clients.SetCurrentVersions(userDb);
 

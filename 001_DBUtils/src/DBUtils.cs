@@ -936,9 +936,10 @@ namespace DBUtils
 
         /// <summary>
         /// Brings the user database in line with the base one. It first gathers the user's
-        /// versions, then copies newer or missing devices, profiles and master profiles, and
-        /// finally removes what the base no longer holds. Each Store call commits on its own, so
-        /// one failing kind does not undo the others, and their results are not checked here.
+        /// versions, then copies newer or missing devices, profiles and master profiles, adds the
+        /// base's function keys the user database lacks, and finally removes what the base no
+        /// longer holds. Each Store call commits on its own, so one failing kind does not undo the
+        /// others, and their results are not checked here.
         /// </summary>
         public static void UpdateUserDatabase(string baseDBPath, string userDBPath)
         {

@@ -1,4 +1,4 @@
-// Stand-in for the device driver layer: action lists, recorded and executed step by step, and key-table entries.
+// Stand-in for the device driver layer: action lists, recorded and executed step by step, and the key-table calls, recorded in LastParams.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -6,7 +6,7 @@ using System.Globalization;
 namespace DriverCommunication
 {
     /// <summary>
-    /// Action lists, the devices' key tables, layers and LEDs.
+    /// Action lists, the devices' key-table calls, layers and LEDs.
     /// </summary>
     public partial class BusDriverWrapper
     {
@@ -26,12 +26,12 @@ namespace DriverCommunication
 
         public void ActionListAddPress(uint page, uint hid, bool executeWithNext)
         {
-            AddStep(ActionStepKind.Press, executeWithNext, page, hid);
+            AddStep(ActionStepKind.Press, page, hid);
         }
 
         public void ActionListAddRelease(uint page, uint hid, bool executeWithNext)
         {
-            AddStep(ActionStepKind.Release, executeWithNext, page, hid);
+            AddStep(ActionStepKind.Release, page, hid);
         }
 
         /// <summary>
@@ -39,22 +39,22 @@ namespace DriverCommunication
         /// </summary>
         public void ActionListAddEvent(uint id, bool executeWithNext)
         {
-            AddStep(ActionStepKind.Event, executeWithNext, id);
+            AddStep(ActionStepKind.Event, id);
         }
 
         public void ActionListAddRepeat()
         {
-            AddStep(ActionStepKind.Repeat, false);
+            AddStep(ActionStepKind.Repeat);
         }
 
         public void ActionListAddSpecial(uint specialHidID, uint a, uint b)
         {
-            AddStep(ActionStepKind.Special, false, specialHidID, a, b);
+            AddStep(ActionStepKind.Special, specialHidID, a, b);
         }
 
         public void ActionListAddDelay(uint miliseconds)
         {
-            AddStep(ActionStepKind.Delay, false, miliseconds);
+            AddStep(ActionStepKind.Delay, miliseconds);
         }
 
         /// <summary>
@@ -62,13 +62,13 @@ namespace DriverCommunication
         /// </summary>
         public void ActionListAddLed(ulong led, bool state)
         {
-            AddStep(ActionStepKind.Led, false, led, state);
+            AddStep(ActionStepKind.Led, led, state);
         }
 
         /// <param name="axis">1 for X, 2 for Y.</param>
         public void ActionListAddMouseMovment(uint axis, double delta, bool executeWithNext)
         {
-            AddStep(ActionStepKind.MouseMove, executeWithNext, axis, delta);
+            AddStep(ActionStepKind.MouseMove, axis, delta);
         }
 
         /// <summary>
@@ -119,13 +119,13 @@ namespace DriverCommunication
             nextActionListID = 1;
         }
 
-        private void AddStep(ActionStepKind kind, bool executeWithNext, params object[] values)
+        private void AddStep(ActionStepKind kind, params object[] values)
         {
             if (openActionList == null)
             {
                 throw new InvalidOperationException("No action list is open");
             }
-            openActionList.Add(new ActionStep(kind, executeWithNext, values));
+            openActionList.Add(new ActionStep(kind, values));
         }
 
         #endregion
@@ -137,11 +137,7 @@ namespace DriverCommunication
         /// </summary>
         public void ClearDeviceEntry(uint handle, uint layer, uint page, uint hid, bool isPress)
         {
-            HeldDevice dev = Find(handle);
-            if (dev != null)
-            {
-                dev.Entries.Remove(new EntryKey(layer, page, hid, isPress));
-            }
+            Remember("ClearDeviceEntry", handle, layer, page, hid, isPress);
         }
 
         /// <summary>
@@ -149,7 +145,7 @@ namespace DriverCommunication
         /// </summary>
         public void SetDeviceEntry(uint handle, uint layer, uint page, uint hid, bool isPress, uint actionListID)
         {
-            SetEntry(handle, layer, page, hid, isPress, DeviceEntry.Sequence(actionListID));
+            Remember("SetDeviceEntry", handle, layer, page, hid, isPress, actionListID);
         }
 
         /// <summary>
@@ -157,7 +153,7 @@ namespace DriverCommunication
         /// </summary>
         public void SetDeviceEntryDirect(uint handle, uint layer, uint page, uint hid, bool isPress, uint targetPage, uint targetHid, bool targetIsPress)
         {
-            SetEntry(handle, layer, page, hid, isPress, DeviceEntry.Direct(targetPage, targetHid, targetIsPress));
+            Remember("SetDeviceEntryDirect", handle, layer, page, hid, isPress, targetPage, targetHid, targetIsPress);
         }
 
         /// <summary>
@@ -166,7 +162,7 @@ namespace DriverCommunication
         /// </summary>
         public void SetLayerChangeKey(uint handle, uint layer, uint page, uint hid, bool isPress, uint layerTo, bool changeLeds, uint ledsOn, uint ledsOff)
         {
-            SetEntry(handle, layer, page, hid, isPress, DeviceEntry.LayerChange(layerTo, changeLeds, ledsOn, ledsOff));
+            Remember("SetLayerChangeKey", handle, layer, page, hid, isPress, layerTo, changeLeds, ledsOn, ledsOff);
         }
 
         /// <summary>
@@ -174,57 +170,7 @@ namespace DriverCommunication
         /// </summary>
         public void SetKeyLink(uint handle, uint layer, uint page, uint hid, uint firstHid)
         {
-            SetEntry(handle, layer, page, hid, true, DeviceEntry.Link(firstHid));
-            SetEntry(handle, layer, page, hid, false, DeviceEntry.Link(firstHid));
-        }
-
-        private void SetEntry(uint handle, uint layer, uint page, uint hid, bool isPress, DeviceEntry entry)
-        {
-            HeldDevice dev = Find(handle);
-            if (dev != null)
-            {
-                dev.Entries[new EntryKey(layer, page, hid, isPress)] = entry;
-            }
-        }
-
-        /// <summary>
-        /// Does what the key's entry on the device's current layer says.
-        /// </summary>
-        private void RunDeviceEntry(HeldDevice dev, uint page, uint hid, bool isPress)
-        {
-            DeviceEntry entry;
-            if (!dev.Entries.TryGetValue(new EntryKey(dev.Layer, page, hid, isPress), out entry))
-            {
-                return;
-            }
-            if (entry.Kind == DeviceEntryKind.Link
-                && !dev.Entries.TryGetValue(new EntryKey(dev.Layer, page, entry.First, isPress), out entry))
-            {
-                return;
-            }
-            switch (entry.Kind)
-            {
-                case DeviceEntryKind.Sequence:
-                    ActionListExecute(entry.First);
-                    break;
-                case DeviceEntryKind.Direct:
-                    executedSteps.Add(new ActionStep(entry.Flag ? ActionStepKind.Press : ActionStepKind.Release, false, new object[] { entry.First, entry.Second }).ToString());
-                    break;
-                case DeviceEntryKind.LayerChange:
-                    if (entry.Flag)
-                    {
-                        ChangeLeds(dev, entry.Second, entry.Third);
-                    }
-                    if (dev.Layer != entry.First)
-                    {
-                        dev.Layer = entry.First;
-                        if (LayerChanged != null)
-                        {
-                            LayerChanged(dev.ID, dev.Layer);
-                        }
-                    }
-                    break;
-            }
+            Remember("SetKeyLink", handle, layer, page, hid, firstHid);
         }
 
         #endregion
@@ -320,7 +266,7 @@ namespace DriverCommunication
 
         private class ActionStep
         {
-            public ActionStep(ActionStepKind kind, bool executeWithNext, object[] values)
+            public ActionStep(ActionStepKind kind, object[] values)
             {
                 Kind = kind;
                 Values = values;
@@ -344,79 +290,6 @@ namespace DriverCommunication
             }
         }
 
-        private struct EntryKey : IEquatable<EntryKey>
-        {
-            private readonly uint layer;
-            private readonly uint page;
-            private readonly uint hid;
-            private readonly bool isPress;
-
-            public EntryKey(uint layer, uint page, uint hid, bool isPress)
-            {
-                this.layer = layer;
-                this.page = page;
-                this.hid = hid;
-                this.isPress = isPress;
-            }
-
-            public bool Equals(EntryKey other)
-            {
-                return layer == other.layer && page == other.page && hid == other.hid && isPress == other.isPress;
-            }
-
-            public override bool Equals(object obj)
-            {
-                return obj is EntryKey && Equals((EntryKey)obj);
-            }
-
-            public override int GetHashCode()
-            {
-                return (int)((layer << 24) ^ (page << 16) ^ hid) ^ (isPress ? 1 : 0);
-            }
-        }
-
-        private enum DeviceEntryKind
-        {
-            Sequence,
-            Direct,
-            LayerChange,
-            Link
-        }
-
-        /// <summary>
-        /// One key table entry. First holds the action list id, the target page, the new layer or
-        /// the linked key; Second and Third the target key or the LED bits; Flag the target's
-        /// press or whether LEDs change.
-        /// </summary>
-        private class DeviceEntry
-        {
-            public DeviceEntryKind Kind;
-            public uint First;
-            public uint Second;
-            public uint Third;
-            public bool Flag;
-
-            public static DeviceEntry Sequence(uint actionListID)
-            {
-                return new DeviceEntry { Kind = DeviceEntryKind.Sequence, First = actionListID };
-            }
-
-            public static DeviceEntry Direct(uint page, uint hid, bool isPress)
-            {
-                return new DeviceEntry { Kind = DeviceEntryKind.Direct, First = page, Second = hid, Flag = isPress };
-            }
-
-            public static DeviceEntry LayerChange(uint layerTo, bool changeLeds, uint ledsOn, uint ledsOff)
-            {
-                return new DeviceEntry { Kind = DeviceEntryKind.LayerChange, First = layerTo, Flag = changeLeds, Second = ledsOn, Third = ledsOff };
-            }
-
-            public static DeviceEntry Link(uint firstHid)
-            {
-                return new DeviceEntry { Kind = DeviceEntryKind.Link, First = firstHid };
-            }
-
-        }
         #endregion
     }
 }

@@ -63,11 +63,7 @@ namespace DriverCommunication
 
         public void WriteMacroTable(uint handle, Guid[] guids)
         {
-            HeldDevice dev = Find(handle);
-            if (dev != null)
-            {
-                dev.MacroTable = guids;
-            }
+            Remember("WriteMacroTable", handle, guids);
         }
 
         /// <summary>
@@ -94,8 +90,7 @@ namespace DriverCommunication
         {
             HeldDevice dev = Find(id.DeviceHandle);
             var slot = new FunctionKeySlot(id.KeyNr, id.LayerNr);
-            Guid guid;
-            if (dev == null || !dev.FunctionKeyGuids.TryGetValue(slot, out guid))
+            if (dev == null || !dev.FunctionKeyGuids.ContainsKey(slot))
             {
                 return null;
             }
@@ -104,7 +99,7 @@ namespace DriverCommunication
             {
                 macro = new List<FunctionKeyAction>();
             }
-            return new SSShiftFunctionKey(id, guid, new List<FunctionKeyAction>(macro));
+            return new SSShiftFunctionKey(new List<FunctionKeyAction>(macro));
         }
 
         /// <summary>
@@ -125,7 +120,6 @@ namespace DriverCommunication
             {
                 dev.FunctionKeyGuids.Clear();
                 dev.Macros.Clear();
-                dev.MacroTable = new Guid[0];
             }
         }
 
@@ -284,7 +278,7 @@ namespace DriverCommunication
         public int GetSWVersion(DeviceHID id)
         {
             HeldDevice dev = busDriverState ? FindFirst(id) : null;
-            return dev == null ? 0 : dev.FirmwareVersion;
+            return dev == null ? 0 : DefaultFirmwareVersion;
         }
 
         /// <summary>
@@ -293,7 +287,7 @@ namespace DriverCommunication
         public int GetD3HeadsetFWVersion()
         {
             HeldDevice dev = busDriverState ? FindFirst(zD3HeadsetPID, zSiberiaFrostHeadsetPID) : null;
-            return dev == null ? 0 : dev.FirmwareVersion;
+            return dev == null ? 0 : DefaultFirmwareVersion;
         }
 
         /// <summary>
@@ -309,7 +303,7 @@ namespace DriverCommunication
         {
             HeldDevice dev = Find(handle);
             hardwareVersion = dev == null ? 0 : HardwareVersion;
-            firmwareVersion = dev == null ? 0 : (uint)dev.FirmwareVersion;
+            firmwareVersion = dev == null ? 0 : (uint)DefaultFirmwareVersion;
         }
 
         /// <summary>
@@ -378,13 +372,13 @@ namespace DriverCommunication
         }
 
         /// <summary>
-        /// The wireless link of the first base: state 1 and strength 100 while its device is
-        /// attached, 0 and 0 otherwise.
+        /// The wireless link of the first base: state 1 and strength 100 while a base is connected
+        /// (its device is always attached), 0 and 0 otherwise.
         /// </summary>
         public void WoWWirelessGetWirelessParams(ref int state, ref int strength)
         {
             HeldDevice dev = busDriverState ? FindFirst(zWoWWirelessBase) : null;
-            bool attached = dev != null && dev.WirelessState == WirelessDeviceState.Attached;
+            bool attached = dev != null;
             state = attached ? 1 : 0;
             strength = attached ? 100 : 0;
         }

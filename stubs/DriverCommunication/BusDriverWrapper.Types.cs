@@ -110,13 +110,11 @@ namespace DriverCommunication
         {
             private readonly uint buttonIndex;
             private readonly uint function;
-            private readonly uint[] parameters;
 
-            protected X2MappingAbstract(uint buttonIndex, uint function, uint[] parameters)
+            protected X2MappingAbstract(uint buttonIndex, uint function)
             {
                 this.buttonIndex = buttonIndex;
                 this.function = function;
-                this.parameters = parameters;
             }
 
             /// <summary>
@@ -134,14 +132,6 @@ namespace DriverCommunication
             {
                 get { return function; }
             }
-
-            /// <summary>
-            /// The remaining values of the mapping, in the order given.
-            /// </summary>
-            public uint[] Parameters
-            {
-                get { return parameters; }
-            }
         }
 
         /// <summary>
@@ -152,7 +142,7 @@ namespace DriverCommunication
             private readonly uint code;
 
             public X2KeyButtonMapping(uint buttonIndex, uint function, uint code, uint param1, uint param2, uint param3)
-                : base(buttonIndex, function, new[] { param1, param2, param3 })
+                : base(buttonIndex, function)
             {
                 this.code = code;
             }
@@ -172,7 +162,7 @@ namespace DriverCommunication
             private readonly X2Macro macroRelease;
 
             public X2MacroButtonMapping(X2Macro macroPress, X2Macro macroRelease, uint buttonIndex, uint function, uint param1, uint param2, uint param3, uint param4)
-                : base(buttonIndex, function, new[] { param1, param2, param3, param4 })
+                : base(buttonIndex, function)
             {
                 this.macroPress = macroPress;
                 this.macroRelease = macroRelease;
@@ -192,36 +182,15 @@ namespace DriverCommunication
         public class X2Macro
         {
             private readonly List<X2MacroEvent> events;
-            private readonly uint buttonIndex;
-            private readonly uint eventCount;
-            private readonly uint[] parameters;
 
             public X2Macro(List<X2MacroEvent> events, uint buttonIndex, uint eventCount, uint param1, uint param2)
             {
                 this.events = events;
-                this.buttonIndex = buttonIndex;
-                this.eventCount = eventCount;
-                parameters = new[] { param1, param2 };
             }
 
             public List<X2MacroEvent> Events
             {
                 get { return events; }
-            }
-
-            public uint ButtonIndex
-            {
-                get { return buttonIndex; }
-            }
-
-            public uint EventCount
-            {
-                get { return eventCount; }
-            }
-
-            public uint[] Parameters
-            {
-                get { return parameters; }
             }
         }
 
@@ -232,30 +201,16 @@ namespace DriverCommunication
         /// </summary>
         public class X2MacroEvent
         {
-            private readonly uint buttonIndex;
-            private readonly uint eventIndex;
             private readonly uint eventType;
             private readonly uint action;
             private readonly uint make;
 
             public X2MacroEvent(uint buttonIndex, uint eventIndex, uint eventType, uint action, uint make, uint delay)
             {
-                this.buttonIndex = buttonIndex;
-                this.eventIndex = eventIndex;
                 this.eventType = eventType;
                 this.action = action;
                 this.make = make;
                 Delay = delay;
-            }
-
-            public uint ButtonIndex
-            {
-                get { return buttonIndex; }
-            }
-
-            public uint EventIndex
-            {
-                get { return eventIndex; }
             }
 
             public uint EventType

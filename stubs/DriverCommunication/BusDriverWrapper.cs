@@ -1,8 +1,8 @@
 // Stand-in for the device driver layer. No device is opened: it reports the devices it is
 // told of (the RENMERIA_DEVICES environment variable, read when the driver connects, and
 // AddDevice/RemoveDevice at run time), records what the engine writes to them and the steps of
-// the action lists it executes, and raises the driver's events when a caller asks it to
-// (RaiseDeviceKey, RaiseMesureKey, RaiseRecordKey, RaiseMesureMouse, SetWirelessDeviceState).
+// the action lists it executes, and raises the driver's measure events when a caller asks it
+// to (RaiseMesureKey, RaiseMesureMouse).
 
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ namespace DriverCommunication
         /// Semicolon-separated hardware ids of the devices reported when the driver connects,
         /// e.g. "USB\VID_1038&amp;PID_1361&amp;MI_00;USB\VID_1038&amp;PID_1100".
         /// </summary>
-        public const string DevicesVariable = "RENMERIA_DEVICES";
+        private const string DevicesVariable = "RENMERIA_DEVICES";
 
         private const int DefaultVid = 0x1038;
         private const int DefaultFirmwareVersion = 100;
@@ -126,8 +126,8 @@ namespace DriverCommunication
         #region What a caller can read
 
         /// <summary>
-        /// Every step of every action list executed, and every direct key entry a device key ran,
-        /// in order (see ActionListExecute for the form of a step).
+        /// Every step of every action list executed, in order (see ActionListExecute for the form
+        /// of a step).
         /// </summary>
         public List<string> ExecutedSteps
         {
@@ -137,7 +137,8 @@ namespace DriverCommunication
         /// <summary>
         /// The last arguments of each write call that has no read-back call, keyed by the
         /// call's name (e.g. "WoWWirelessSetParams", "D3HeadsetSetParams", "KKSetParams",
-        /// "ApexSetParams", "GT70SetParams", "FreeSetSSEMode", "UpdateFlash").
+        /// "ApexSetParams", "GT70SetParams", "FreeSetSSEMode", "UpdateFlash", "SetDeviceEntry",
+        /// "WriteMacroTable").
         /// </summary>
         public Dictionary<string, object[]> LastParams
         {
@@ -216,7 +217,7 @@ namespace DriverCommunication
             HeldDevice dev = HoldDevice(hardwareId);
             if (busDriverState)
             {
-                RaiseConnect(dev, true);
+                RaiseConnect(dev);
             }
             return dev.Handle;
         }
@@ -251,21 +252,19 @@ namespace DriverCommunication
         private HeldDevice HoldDevice(string hardwareId)
         {
             var dev = new HeldDevice(nextHandle++, hardwareId);
-            dev.FirmwareVersion = DefaultFirmwareVersion;
-            dev.IsHeadset = dev.ID.Equals(zD3HeadsetPID) || dev.ID.Equals(zSiberiaFrostHeadsetPID);
             devices.Add(dev);
             return dev;
         }
 
-        private void RaiseConnect(HeldDevice dev, bool isConnect)
+        private void RaiseConnect(HeldDevice dev)
         {
             if (dev.IsHeadset)
             {
-                RaiseNonIDDeviceStateChange(dev, !isConnect, isConnect);
+                RaiseNonIDDeviceStateChange(dev, false, true);
             }
             else if (OnConnect != null)
             {
-                OnConnect((int)dev.Handle, isConnect, EnumeratedDevices().IndexOf(dev));
+                OnConnect((int)dev.Handle, true, EnumeratedDevices().IndexOf(dev));
             }
         }
 
@@ -444,25 +443,12 @@ namespace DriverCommunication
         }
 
         /// <summary>
-        /// Whether a wireless base has its device attached (Attached unless set otherwise).
+        /// Whether a wireless base has its device attached: Attached for a held device, Detached
+        /// for an unknown handle.
         /// </summary>
         public WirelessDeviceState GetWirelessDeviceState(uint id)
         {
-            HeldDevice dev = Find(id);
-            return dev == null ? WirelessDeviceState.Detached : dev.WirelessState;
-        }
-
-        /// <summary>
-        /// Attaches or detaches the wireless device of a base and raises WirelessDeviceStateChange.
-        /// </summary>
-        public void SetWirelessDeviceState(uint id, WirelessDeviceState state)
-        {
-            HeldDevice dev = FindKnown(id);
-            dev.WirelessState = state;
-            if (WirelessDeviceStateChange != null)
-            {
-                WirelessDeviceStateChange(this, new WirelessDeviceStateChangeArgs(id, state));
-            }
+            return Find(id) == null ? WirelessDeviceState.Detached : WirelessDeviceState.Attached;
         }
 
         #endregion
@@ -490,59 +476,29 @@ namespace DriverCommunication
         public bool CurrentRecordMode { get; private set; }
 
         /// <summary>
-        /// A key of a device goes down or up: the device's key entry for its current layer runs
-        /// (see ActionListExecute and SetDeviceEntry), then the key is reported as in
-        /// RaiseMesureKey.
-        /// </summary>
-        public void RaiseDeviceKey(uint id, uint page, uint usage, bool isPress, uint clickTime = 0)
-        {
-            HeldDevice dev = Find(id);
-            if (dev != null && busDriverState)
-            {
-                RunDeviceEntry(dev, page, usage, isPress);
-            }
-            RaiseMesureKey(id, page, usage, isPress, clickTime);
-        }
-
-        /// <summary>
         /// Raises OnMesureKey (MesureKey) for a key of a device in measure mode.
         /// </summary>
-        /// <returns>Whether the event was raised.</returns>
-        public bool RaiseMesureKey(uint id, uint page, uint usage, bool isPress, uint clickTime)
+        public void RaiseMesureKey(uint id, uint page, uint usage, bool isPress, uint clickTime)
         {
             HeldDevice dev = Find(id);
             if (dev == null || !dev.MesureMode || !busDriverState || OnMesureKey == null)
             {
-                return false;
+                return;
             }
             OnMesureKey(id, page, usage, isPress, clickTime);
-            return true;
         }
 
         /// <summary>
         /// Raises MesureMouse for a mouse move of a device in measure mode.
         /// </summary>
-        /// <returns>Whether the event was raised.</returns>
-        public bool RaiseMesureMouse(uint id, int moveX, int moveY, int moveW)
+        public void RaiseMesureMouse(uint id, int moveX, int moveY, int moveW)
         {
             HeldDevice dev = Find(id);
             if (dev == null || !dev.MesureMode || !busDriverState || MesureMouse == null)
             {
-                return false;
+                return;
             }
             MesureMouse(id, moveX, moveY, moveW);
-            return true;
-        }
-
-        /// <summary>
-        /// Raises OnRecordKey as a key recorded on a device would.
-        /// </summary>
-        public void RaiseRecordKey(uint id, uint page, uint usage, bool isPress)
-        {
-            if (OnRecordKey != null)
-            {
-                OnRecordKey(id, page, usage, isPress);
-            }
         }
 
         public void SimulateUserSwith(bool p)
@@ -647,20 +603,20 @@ namespace DriverCommunication
                 Handle = handle;
                 HardwareID = hardwareID;
                 ID = new DeviceHID(hardwareID);
-                WirelessState = WirelessDeviceState.Attached;
-                Entries = new Dictionary<EntryKey, DeviceEntry>();
                 FunctionKeyGuids = new Dictionary<FunctionKeySlot, Guid>();
                 Macros = new Dictionary<FunctionKeySlot, List<ActionMemmory.FunctionKeyAction>>();
-                MacroTable = new Guid[0];
             }
 
             public uint Handle { get; private set; }
             public string HardwareID { get; private set; }
             public DeviceHID ID { get; private set; }
-            public bool IsHeadset { get; set; }
+
+            public bool IsHeadset
+            {
+                get { return ID.Equals(zD3HeadsetPID) || ID.Equals(zSiberiaFrostHeadsetPID); }
+            }
+
             public bool MesureMode { get; set; }
-            public WirelessDeviceState WirelessState { get; set; }
-            public int FirmwareVersion { get; set; }
             public uint Layer { get; set; }
 
             /// <summary>
@@ -668,10 +624,8 @@ namespace DriverCommunication
             /// </summary>
             public uint Leds { get; set; }
 
-            public Dictionary<EntryKey, DeviceEntry> Entries { get; private set; }
             public Dictionary<FunctionKeySlot, Guid> FunctionKeyGuids { get; private set; }
             public Dictionary<FunctionKeySlot, List<ActionMemmory.FunctionKeyAction>> Macros { get; private set; }
-            public Guid[] MacroTable { get; set; }
         }
     }
 }

@@ -62,11 +62,6 @@ namespace DriverCommunication
             get { return pid; }
         }
 
-        public int Vid
-        {
-            get { return vid; }
-        }
-
         /// <summary>
         /// The id as the engine keys devices with: "VID_1038&amp;PID_1100" (four upper-case hex
         /// digits each).

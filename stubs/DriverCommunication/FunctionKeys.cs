@@ -91,29 +91,15 @@ namespace DriverCommunication
     }
 
     /// <summary>
-    /// A function key as read from a board: where it is, the id of its macro and the macro.
+    /// A function key as read from a board: its macro.
     /// </summary>
     public class SSShiftFunctionKey
     {
-        private readonly SSShiftDeviceFunctionKeyID id;
-        private readonly Guid guid;
         private readonly List<FunctionKeyAction> macro;
 
-        public SSShiftFunctionKey(SSShiftDeviceFunctionKeyID id, Guid guid, List<FunctionKeyAction> macro)
+        public SSShiftFunctionKey(List<FunctionKeyAction> macro)
         {
-            this.id = id;
-            this.guid = guid;
             this.macro = macro;
-        }
-
-        public SSShiftDeviceFunctionKeyID ID
-        {
-            get { return id; }
-        }
-
-        public Guid Guid
-        {
-            get { return guid; }
         }
 
         public List<FunctionKeyAction> Macro

@@ -20,6 +20,7 @@
 // time of each request.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization.Json;
@@ -186,7 +187,7 @@ namespace UpdateServer
                     throw new FormatException("Invalid item: " + item);
                 }
                 Guid id = new Guid(parts[1]);
-                int version = int.Parse(parts[2]);
+                int version = int.Parse(parts[2], CultureInfo.InvariantCulture);
                 switch (parts[0])
                 {
                     case "D":

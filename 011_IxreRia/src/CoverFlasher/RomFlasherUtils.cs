@@ -160,7 +160,7 @@ namespace IxreRia.CoverFlasher
         }
 
         /// <summary>
-        /// Determines if the last upgrade has failed: true while a flashed device still reports
+        /// Determines if the last upgrade has failed: true while a device still reports
         /// an outdated ROM.
         /// </summary>
         /// <returns></returns>

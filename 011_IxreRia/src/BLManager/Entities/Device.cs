@@ -1214,7 +1214,7 @@ namespace IxreRia.BLManager.Entities
         /// <summary>
         /// Returns Guid.Empty when no hotkey has this position on this layer.
         /// </summary>
-        private Guid getHotKeyMacroID(int poz, int layer)
+        internal Guid getHotKeyMacroID(int poz, int layer)
         {
             foreach (HotKey hotKey in BLManager.HotKeys)
             {

@@ -805,19 +805,7 @@ namespace IxreRia.BLManager.Entities
 
         public Dictionary<int, string> GetHotKeyAlternators()
         {
-            Dictionary<int, string> alternators = new Dictionary<int, string>();
-
-            foreach (HotKey hotKey in BLManager.HotKeys)
-            {
-                if (!alternators.Keys.Contains(hotKey.Layer))
-                {
-                    // Layer numbers are shown one-based, so layer 0 is named "[1]".
-                    alternators.Add(hotKey.Layer,
-                        "[" + (hotKey.Layer + 1).ToString() + "]");
-                }
-            }
-
-            return alternators;
+            return _device.GetHotKeyAlternators();
         }
 
         /// <summary>
@@ -891,15 +879,7 @@ namespace IxreRia.BLManager.Entities
         /// </summary>
         internal Guid getHotKeyMacroID(int poz, int layer)
         {
-            foreach (HotKey hotKey in BLManager.HotKeys)
-            {
-                if (hotKey.Position == poz && hotKey.Layer == layer)
-                {
-                    return hotKey.MacroGUID;
-                }
-            }
-
-            return Guid.Empty;
+            return _device.getHotKeyMacroID(poz, layer);
         }
 
         #endregion Mappings

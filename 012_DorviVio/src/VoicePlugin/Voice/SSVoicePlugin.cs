@@ -14,28 +14,13 @@ namespace VoicePlugin.Voice
     /// </summary>
     public class SSVoicePlugin : SSAbstractPlugin
     {
-        private static readonly object engineLock = new object();
-        private static bool engineStarted;
-
-        public SSVoicePlugin()
-        {
-            StartSpeechEngine();
-        }
-
         /// <summary>
         /// The speech engine is one for the whole process, and the host makes a new plug-in
-        /// object each time it loads its plug-ins, so it is started once.
+        /// object each time it loads its plug-ins, so it is started once, with the class.
         /// </summary>
-        private static void StartSpeechEngine()
+        static SSVoicePlugin()
         {
-            lock (engineLock)
-            {
-                if (!engineStarted)
-                {
-                    Say2PlayEngineWrapper.GetInstance().InitializeEngine();
-                    engineStarted = true;
-                }
-            }
+            Say2PlayEngineWrapper.GetInstance().InitializeEngine();
         }
 
         public override ISSEditor GetEditor()

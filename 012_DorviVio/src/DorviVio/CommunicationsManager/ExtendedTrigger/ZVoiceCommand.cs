@@ -11,7 +11,6 @@ namespace DorviVio.CommunicationsManager.ExtendedTrigger
     public class ZVoiceCommand : SSExtendedTrigger
     {
         private readonly string command;
-        private readonly string name;
 
         public string Command
         {
@@ -21,7 +20,6 @@ namespace DorviVio.CommunicationsManager.ExtendedTrigger
         public ZVoiceCommand(string command, string name)
         {
             this.command = command;
-            this.name = name;
         }
     }
 }
