@@ -822,6 +822,7 @@ namespace DBUtils
                 ret.Add(new ItemVersion((int)(Int64)drd["Version"], ItemVersion.ItemType.Driver, (Guid)drd["id"]));
             }
             drd.Close();
+            DBM.Dispose();
 
             return ret;
 
@@ -871,6 +872,7 @@ namespace DBUtils
                 ret.Add(new ItemVersion((int)drd["Version"], ItemVersion.ItemType.Profile, (Guid)drd["id"]));
             }
             drd.Close();
+            DBM.Dispose();
 
 
             return ret;
@@ -914,6 +916,7 @@ namespace DBUtils
                 ret.Add(new ItemVersion((int)drd["Version"], ItemVersion.ItemType.MasterProfile, (Guid)drd["id"]));
             }
             drd.Close();
+            DBM.Dispose();
 
             return ret;
         }
@@ -930,8 +933,8 @@ namespace DBUtils
 
         public static int GetDBVersion(string dbPath)
         {
-            var DBM = new DBManager(dbPath);
-            return DBM.DBVersion;
+            using (var DBM = new DBManager(dbPath))
+                return DBM.DBVersion;
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ using Utilities;
 
 namespace DBUtils
 {
-    public class DBManager
+    public class DBManager : IDisposable
     {
         /// <summary>
         /// Stays -1 until the schema check in openDatabase sets it.
@@ -112,6 +112,16 @@ namespace DBUtils
             {
                 LogWriter.LogSystem(ex.ToString());
             }
+        }
+
+        public void Dispose()
+        {
+            if (sqlConn != null)
+            {
+                sqlConn.Dispose();
+                sqlConn = null;
+            }
+            GC.SuppressFinalize(this);
         }
 
         public void BeginTransaction()
