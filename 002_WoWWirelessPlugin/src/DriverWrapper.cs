@@ -56,7 +56,18 @@ namespace WoWWirelessPlugin
                 uint id = _driver.GetDeviceID(index);
                 string test = _driver.GetHardwareID(id);
 
-                if (CheckDeviceSID(test, zWoWWirelessDeviceStr)|| CheckDeviceSID(test, zWoWWirelessBaseStr))
+                // A hardware ID that cannot be parsed is treated as not matching.
+                bool matches;
+                try
+                {
+                    matches = CheckDeviceSID(test, zWoWWirelessDeviceStr) || CheckDeviceSID(test, zWoWWirelessBaseStr);
+                }
+                catch (Exception)
+                {
+                    matches = false;
+                }
+
+                if (matches)
                 {
                     // Measure mode is switched on for each matched device before it is recorded.
                     _driver.SetMesureMode(id, true);
