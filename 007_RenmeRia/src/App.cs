@@ -87,7 +87,7 @@ namespace RenmeRia
                     // recovery path. The new process must get the single-instance slot, so this
                     // copy exits instead of carrying on with bad settings.
                     Process.Start(System.Windows.Forms.Application.ExecutablePath); // user's config is trashed, so we start new Engine instance.
-                    System.Windows.Forms.Application.Exit();
+                    Environment.Exit(0);
                 }
 
                 BLManager.VREnabled = isArgumentPresent("VR", Environment.GetCommandLineArgs(), out argValue);
@@ -242,6 +242,7 @@ namespace RenmeRia
                 {
                     MessageBox.Show("Initialization of SteelSeries Engine failed. Please reinstall Engine and try again.");
                     Application.Current.Shutdown();
+                    return;
                 }
                 
                 BLManager.LoadSenseiProfileNames();
