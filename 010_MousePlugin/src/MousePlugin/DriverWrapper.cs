@@ -65,11 +65,18 @@ namespace MousePlugin
         {
             // A device matches when both vendor and product ids are equal; any other parts of the
             // hardware id are ignored.
-            if (ExtractVid(deviceSID) != ExtractVid(hardwareID))
+            try
+            {
+                if (ExtractVid(deviceSID) != ExtractVid(hardwareID))
+                    return false;
+
+                if (ExtractPid(deviceSID) != ExtractPid(hardwareID))
+                    return false;
+            }
+            catch (Exception)
+            {
                 return false;
-			
-            if (ExtractPid(deviceSID) != ExtractPid(hardwareID))
-                return false;
+            }
 
             return true;
         }   
