@@ -92,7 +92,7 @@ namespace MousePlugin
 
 				// Profile numbers are 1-based here, but the wrapper takes a 0-based index, so
 				// profile 1 reads slot 0.
-				wrapper.X2GetParams(nr - 1, out bitmap, out serialNr, out count, out cpi, out downsampling, out speed, out close, out distance, out surface, out pollingRate, out angle, out liftDistance, out reflection,
+				GetDriverWrapper().X2GetParams(nr - 1, out bitmap, out serialNr, out count, out cpi, out downsampling, out speed, out close, out distance, out surface, out pollingRate, out angle, out liftDistance, out reflection,
 					out r0, out g0, out b0, out r1, out g1, out b1, out r2, out g2, out b2, out r3, out g3, out b3, out disableIllumination);
 				// A count above 5700 reads as exact lift; for example 5701 gives true and 5700
 				// gives false.
@@ -120,7 +120,7 @@ namespace MousePlugin
 			try {
 				uint pollingRate = mSettings.GetPollingRateFromArrValues();
 				// The same 1-based to 0-based shift applies as on read.
-				wrapper.X2SetParams(nr - 1, mSettings.Bitmap, mSettings.ExactLift, mSettings.CpiLed1On, mSettings.CpiLed2Off, mSettings.HardwareAccell, mSettings.Illumnationuintensity, mSettings.IllumnationPulsation, mSettings.LcdBrightness, mSettings.LcdContrast, pollingRate, mSettings.SsEtaim, mSettings.SsExtAccel, mSettings.SsFreeMove, mSettings.WheelLedColor.R, mSettings.WheelLedColor.G, mSettings.WheelLedColor.B, mSettings.LogoLedColor.R, mSettings.LogoLedColor.G, mSettings.LogoLedColor.B, mSettings.CpiOffLed.R, mSettings.CpiOffLed.G, mSettings.CpiOffLed.B, mSettings.CpiOnLed.R, mSettings.CpiOnLed.G, mSettings.CpiOnLed.B, mSettings.DisableIllumination);
+				GetDriverWrapper().X2SetParams(nr - 1, mSettings.Bitmap, mSettings.ExactLift, mSettings.CpiLed1On, mSettings.CpiLed2Off, mSettings.HardwareAccell, mSettings.Illumnationuintensity, mSettings.IllumnationPulsation, mSettings.LcdBrightness, mSettings.LcdContrast, pollingRate, mSettings.SsEtaim, mSettings.SsExtAccel, mSettings.SsFreeMove, mSettings.WheelLedColor.R, mSettings.WheelLedColor.G, mSettings.WheelLedColor.B, mSettings.LogoLedColor.R, mSettings.LogoLedColor.G, mSettings.LogoLedColor.B, mSettings.CpiOffLed.R, mSettings.CpiOffLed.G, mSettings.CpiOffLed.B, mSettings.CpiOnLed.R, mSettings.CpiOnLed.G, mSettings.CpiOnLed.B, mSettings.DisableIllumination);
 			}
 			catch(Exception e) {
 				// Write failures are only logged; callers are not told the write failed.
