@@ -69,21 +69,23 @@ namespace MousePlugin
             return Equals((ZMouseButton)obj);
         }
         /// <summary>
-        /// The left operand is dereferenced, so comparing a null button on the left throws.
+        /// A null operand on either side compares equal only to another null.
         /// </summary>
         public static bool operator ==(ZMouseButton left, ZMouseButton right)
         {
+            if (ReferenceEquals(left, null)) return ReferenceEquals(right, null);
             return left.Equals(right);
         }
 
         public static bool operator !=(ZMouseButton left, ZMouseButton right)
         {
-            return !left.Equals(right);
+            return !(left == right);
         }
 
         public bool Equals(ZMouseButton other)
         {
             // Two buttons are equal only when both the Hid and the page match.
+            if (ReferenceEquals(other, null)) return false;
             if (Hid != other.Hid) return false;
             if (Page != other.Page) return false;
             return true;
