@@ -142,6 +142,7 @@ namespace ZMouseGestureData
             recordedGesture = GestureRecognitionUtils.CreateGesture(locations, new LString("{fd7170dd-a0a5-4d59-8497-ef4079a9ef73}", "Untitled").Translated);
             if (recordedGesture == null)
             {
+                isDrawing = true;
                 CancelDrawing();
                 return;
             }
