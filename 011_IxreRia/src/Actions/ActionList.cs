@@ -182,10 +182,10 @@ namespace IxreRia.Actions
                     else
                     {
                         KeyboardAction kc2 = new KeyboardAction(kc.HidPage, kc.HidId, true, kc.GenericName, kc.ExecuteWithNext);
-                        if (Count - 1 < positionToInsert - 1)
-                            Add(kc2);
+                        if (Count - 1 < positionToInsert)
+                            Insert(Count - 1, kc2);
                         else
-                            Insert(positionToInsert - 1, kc2);
+                            Insert(positionToInsert, kc2);
                     }
                 }
             }
@@ -314,7 +314,7 @@ namespace IxreRia.Actions
                 if (ca.PressKey)
                 {
                     int findReleaseKeyAction = ReleaseKeyPosition(actionIndex);
-                    allowedPosism.Y = findReleaseKeyAction + 1;
+                    allowedPosism.Y = findReleaseKeyAction - 1;
                     int otherRelPosism = NextReleaseKeyPositionToBegining(actionIndex);
                     if (otherRelPosism == -1)
                         allowedPosism.X = 0;
