@@ -235,7 +235,7 @@ namespace IxreRia.Actions
             Dictionary<ActionListType, ActionList> newDict = new Dictionary<ActionListType, ActionList>();
             foreach (var item in _collection)
             {
-                newDict.Add(item.Key, item.Value.DeepClone());
+                newDict.Add(item.Key, item.Value == null ? null : item.Value.DeepClone());
             }
             return new ActionListCollection(newDict);
         }
