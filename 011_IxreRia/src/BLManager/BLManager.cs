@@ -733,9 +733,11 @@ namespace IxreRia.BLManager
 
             var rdr = DBM.ExecuteReader(query, parms) as System.Data.Common.DbDataReader;
             // When there is no matching profile, this returns Guid.Empty.
+            Guid result = Guid.Empty;
             if (rdr.Read())
-                return ((Guid)rdr["DeviceID"]);
-            return Guid.Empty;
+                result = ((Guid)rdr["DeviceID"]);
+            rdr.Close();
+            return result;
         }
 
         #endregion << Hotkey Mgmt >>
