@@ -377,7 +377,7 @@ namespace IxreRia.BLManager.Entities
             GenericName = _genericName;
             TimeStamp = _timeStamp;
             HardwareID = _hardwareId;
-            _isCustomTrigger = false;
+            _isCustomTrigger = true;
             _customTriggerID = customTriggerID;
         }
     }
