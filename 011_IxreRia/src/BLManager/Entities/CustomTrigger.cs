@@ -234,9 +234,16 @@ namespace IxreRia.BLManager.Entities
                                 id = @id", paramList) as DbDataReader;
                 // If the row was deleted after saving, nothing is read and the in-memory values
                 // stay as they are.
-                if (rdr.Read())
+                try
                 {
-                    loadFromDataReader(rdr);
+                    if (rdr.Read())
+                    {
+                        loadFromDataReader(rdr);
+                    }
+                }
+                finally
+                {
+                    rdr.Close();
                 }
             }
             else
