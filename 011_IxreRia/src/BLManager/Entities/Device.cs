@@ -532,8 +532,10 @@ namespace IxreRia.BLManager.Entities
                     BLManager.DBM.RollbackTransaction();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                LogWriter.LogSystem(ex.ToString());
+
                 BLManager.DBM.RollbackTransaction();
             }
         }
@@ -664,15 +666,16 @@ namespace IxreRia.BLManager.Entities
                         new SQLiteParameter("@page", sm.Page),
                         new SQLiteParameter("@coords", sm.GetCoordString()),
                         new SQLiteParameter("@lcoords", sm.GetLabelCoordString()),
-                        new SQLiteParameter("@isHotKey", sm.IsHotKey)
+                        new SQLiteParameter("@isHotKey", sm.IsHotKey),
+                        new SQLiteParameter("@hotspotType", (int)sm.Type)
                     };
 
                     BLManager.DBM.ExecuteNonQuery(@"
                         insert into 
                             DeviceHotspots  
-                            (id, DeviceId, [Name], [Key], [Page], Coords, LabelCoords, IsHotKey) 
+                            (id, DeviceId, [Name], [Key], [Page], Coords, LabelCoords, IsHotKey, HotspotType) 
                         Values 
-                            (@id, @deviceId, @name, @key, @page, @coords, @lcoords, @isHotKey)", pars);
+                            (@id, @deviceId, @name, @key, @page, @coords, @lcoords, @isHotKey, @hotspotType)", pars);
                 }
 
                 if (!transactionOpen)
@@ -925,6 +928,12 @@ namespace IxreRia.BLManager.Entities
                         {
                             foreach (Mapping map in HotKeyLayers[pair.Key])
                             {
+                                // A hotkey with no matching hotspot has no key codes to send.
+                                if (map.HID == null)
+                                {
+                                    continue;
+                                }
+
                                 // The first key code of the mapping selects the hotkey position.
                                 Guid mGuid = this.getHotKeyMacroID(BLManager.HIDToPosition[map.HID[0]], map.Alternator);
 
