@@ -649,6 +649,12 @@ namespace IxreRia.BLManager.Entities
                         {
                             foreach (Mapping hotKeyMapping in prof.HotKeyLayers[hotkeyAlternator.Key])
                             {
+                                // A hotkey with no matching hotspot has no key codes to send.
+                                if (hotKeyMapping.HID == null)
+                                {
+                                    continue;
+                                }
+
                                 // The first HID of the mapping is translated to a position before
                                 // the macro lookup. A HID missing from HIDToPosition throws.
                                 Guid macroID = prof.getHotKeyMacroID(BLManager.HIDToPosition[hotKeyMapping.HID[0]], hotKeyMapping.Alternator);
@@ -791,9 +797,10 @@ namespace IxreRia.BLManager.Entities
                         // Mappings that point at actions outside this profile's Actions keep their
                         // old action id.
                         mapping.Action.ID = actionReplacement.ContainsKey(mapping.Action.ID) ? actionReplacement[mapping.Action.ID] : mapping.Action.ID;
-                        // This branch dereferences DefaultAction without a null check, while the
-                        // loop over the other profiles checks it first.
-                        mapping.DefaultAction.ID = actionReplacement.ContainsKey(mapping.DefaultAction.ID) ? actionReplacement[mapping.DefaultAction.ID] : mapping.DefaultAction.ID;
+                        // DefaultAction may be null, as in the loop over the other profiles, so it
+                        // is checked first.
+                        if (mapping.DefaultAction != null)
+                            mapping.DefaultAction.ID = actionReplacement.ContainsKey(mapping.DefaultAction.ID) ? actionReplacement[mapping.DefaultAction.ID] : mapping.DefaultAction.ID;
                         mapping.Parent = mp.Profile;
                         mapping.IsDirty = true;
                     }
