@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -56,7 +57,7 @@ namespace IxreRia.BLManager.Entities
                         else if (t == typeof(int))
                             val = ((int)rdr[kvp.Key]).ToString();
                         else if (t == typeof(double))
-                            val = ((double)rdr[kvp.Key]).ToString();
+                            val = ((double)rdr[kvp.Key]).ToString("R", CultureInfo.InvariantCulture);
                         else if (t == typeof(string))
                             val = ((string)rdr[kvp.Key]);
                         else if (t == typeof(byte[]))
@@ -113,7 +114,7 @@ namespace IxreRia.BLManager.Entities
                     else if (objType == typeof(int))
                         objVal = int.Parse(val);
                     else if (objType == typeof(double))
-                        objVal = double.Parse(val);
+                        objVal = ParseDouble(val);
                     else if (objType == typeof(string))
                         objVal = val;
                     else if (objType == typeof(byte[]))
@@ -133,6 +134,14 @@ namespace IxreRia.BLManager.Entities
             }
             sql += " (" + cols.Substring(0, cols.Length - 2) + ") values(" + vals.Substring(0, vals.Length - 2) + ")";
             return sql;
+        }
+
+        private static double ParseDouble(string val)
+        {
+            double d;
+            if (double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
+                return d;
+            return double.Parse(val);
         }
 
         /// <summary>
