@@ -94,7 +94,7 @@ namespace DorviVio.ZScript.SepparateTriggerEditors
             mainPanel.Children.Add(userControl);
             foreach (UserControl control in mainPanel.Children)
             {
-                control.Visibility = System.Windows.Visibility.Hidden;
+                control.Visibility = System.Windows.Visibility.Collapsed;
             }
             userControl.Visibility = System.Windows.Visibility.Visible;
         }
