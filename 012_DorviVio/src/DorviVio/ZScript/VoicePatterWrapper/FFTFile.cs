@@ -40,7 +40,7 @@ namespace DorviVio.ZScript.VoicePatterWrapper
             // backslash gives the whole string, since LastIndexOf returns -1.
             var expr = folder.TrimEnd("\\".ToCharArray());
             int i = expr.LastIndexOf("\\");
-            var output = expr.Substring(i);
+            var output = i < 0 ? expr : expr.Substring(i);
             return output;
         }
         private readonly int nr;
