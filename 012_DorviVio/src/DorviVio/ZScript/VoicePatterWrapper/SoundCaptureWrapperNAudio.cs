@@ -60,10 +60,11 @@ namespace DorviVio.ZScript.VoicePatterWrapper
         #region IDisposable Members
 
         /// <summary>
-        /// Does nothing; the capture is released only through Stop.
+        /// Releases this wrapper's share of the capture, as Stop does.
         /// </summary>
         public void Dispose()
         {
+            this.Stop();
         } 
         #endregion
     }
