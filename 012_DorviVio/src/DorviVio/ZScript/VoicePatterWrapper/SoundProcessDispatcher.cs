@@ -31,14 +31,18 @@ namespace DorviVio.ZScript.VoicePatterWrapper
             // thread processes its queue.
             Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
             {
+                lock (Format)
+                {
+                    if (done || (captureFrom != null && captureFrom.Working))
+                        return;
 
+                    captureFrom = new SoundCaptureBuffer();
+                    captureFrom.StartStream();
 
-                captureFrom = new SoundCaptureBuffer();
-                captureFrom.StartStream();
-
-                worker = new SoundEventDispatchWorker(captureFrom);
-                worker.OnReceiveData += worker_OnReceiveData;
-                worker.RunWorkerAsync();
+                    worker = new SoundEventDispatchWorker(captureFrom);
+                    worker.OnReceiveData += worker_OnReceiveData;
+                    worker.RunWorkerAsync();
+                }
             }));
         }
 
@@ -74,6 +78,11 @@ namespace DorviVio.ZScript.VoicePatterWrapper
         /// </summary>
         private static void StopStream()
         {
+            if (captureFrom == null)
+            {
+                done = true;
+                return;
+            }
             captureFrom.SetDone();
             captureFrom.StopStream();
             done = true;
@@ -103,10 +112,12 @@ namespace DorviVio.ZScript.VoicePatterWrapper
 
         public static void RegisterCallback(EventHandler<ReceiveDataEventArgs> callback)
         {
-            // The count is adjusted first and the callback is added afterwards, so the stream
-            // starts even though the handler is not yet counted.
-            StartStopRecording(1);
-            onReceiveData += callback;
+            // The callback is added first and the count is taken afterwards, both under the lock.
+            lock (Format)
+            {
+                onReceiveData += callback;
+                StartStopRecording(0);
+            }
         }
 
         private static void StartStopRecording(int futureItems)
@@ -137,7 +148,7 @@ namespace DorviVio.ZScript.VoicePatterWrapper
         private static bool CaptureFromWorking()
         {
             if (captureFrom == null)
-                return false;
+                return !done;
 
             return captureFrom.Working;
         }
@@ -162,10 +173,13 @@ namespace DorviVio.ZScript.VoicePatterWrapper
 
         public static void UnRegisterCallback(EventHandler<ReceiveDataEventArgs> callback)
         {
-            // Passes -1 because the callback is still attached at this point; with one handler
-            // left the total becomes 0 and the stream stops.
-            StartStopRecording(-1);
-            onReceiveData -= callback;
+            // The callback is removed first, so the count reflects only the handlers still
+            // attached; with none left the stream stops.
+            lock (Format)
+            {
+                onReceiveData -= callback;
+                StartStopRecording(0);
+            }
         } 
         #endregion
     }
