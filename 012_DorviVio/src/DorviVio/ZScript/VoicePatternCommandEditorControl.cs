@@ -403,7 +403,11 @@ namespace DorviVio.ZScript
                 // being read.
                 soundCapture.OnReceiveData -= soundCapture_OnReceiveData;
                 soundCapture.Stop();
-                var record = MakeRecordedData(receivedData);
+                // Copies on the UI thread at Background priority, after capture callbacks already
+                // queued at Normal priority have run.
+                var recorded = (List<byte[]>)Dispatcher.Invoke(DispatcherPriority.Background,
+                    new Func<List<byte[]>>(() => Clone(receivedData)));
+                var record = MakeRecordedData(recorded);
 
                 var reducedData = new List<ScriptEnginePlaceholder.ZVoicePatternCommand.ZPattern.ZReducedPattern>();
                 // If reduction fails, the error is logged and the pattern is stored with an empty
@@ -424,7 +428,7 @@ namespace DorviVio.ZScript
                         // the list is disabled while processing.
                         int selectedItemIndex = GetSelectedItemIndex();
 
-                        patterns[selectedItemIndex] = new ScriptEnginePlaceholder.ZVoicePatternCommand.ZPattern(Clone(receivedData), reducedData);
+                        patterns[selectedItemIndex] = new ScriptEnginePlaceholder.ZVoicePatternCommand.ZPattern(Clone(recorded), reducedData);
                         currentPattern = patterns[selectedItemIndex];
                         LoadCurrentData();
                         currentWork = Work.None;
