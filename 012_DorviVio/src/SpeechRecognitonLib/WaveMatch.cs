@@ -73,13 +73,16 @@ namespace SpeechRecognitonLib
 		                                     double threasholdMin, 
 		                                     double threasholdMax)
 		{
-			// The interval halves on every call, so this ends after roughly a thousand steps, once
-			// the two ends can no longer be told apart.
+			// The interval halves on every call, so this ends after at most about a thousand steps,
+			// once no double lies strictly between the two ends.
 			if (threasholdMax - threasholdMin < double.Epsilon) {
 				return threasholdMax;
 			}
 
 			double resultThreashold = (threasholdMin + threasholdMax) / 2;
+			if (resultThreashold <= threasholdMin || resultThreashold >= threasholdMax) {
+				return threasholdMax;
+			}
 			double errorsMin = CalculateNumberOfErrors(comparisons, threasholdMin);
 			double errorsMax = CalculateNumberOfErrors(comparisons, threasholdMax);
 
@@ -863,8 +866,11 @@ namespace SpeechRecognitonLib
 		internal static double[] FindLevelAndNormalize(double[] p)
 		{
 			// Divides the frame by its own RMS, so loudness no longer matters; an all-zero frame
-			// gives RMS 0 and the division fills the frame with NaN.
+			// gives RMS 0 and is returned as an all-zero frame.
 			double localMax = CalculateFrameRMS(p);
+			if (localMax == 0) {
+				return new double[p.Length];
+			}
 			return NormalizeFrame(localMax, p);
 		}
 
