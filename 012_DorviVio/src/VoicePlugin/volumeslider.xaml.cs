@@ -33,11 +33,11 @@ namespace VoicePlugin
             }
         }
 
-        public DateTime LabelText
+        public string LabelText
         {
             get
             {
-                return (DateTime)GetValue(TextProperty);
+                return (string)GetValue(TextProperty);
             }
             set
             {
