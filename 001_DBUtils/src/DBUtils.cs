@@ -753,7 +753,7 @@ namespace DBUtils
                 }
                 if (type == typeof(double))
                 {
-                    prms.Add(new SQLiteParameter("@" + nm, double.Parse(f.InnerText)));
+                    prms.Add(new SQLiteParameter("@" + nm, XmlConvert.ToDouble(f.InnerText)));
                     continue;
                 }
                 if (type == typeof(bool))
