@@ -579,6 +579,7 @@ namespace DBUtils
             {
                 writeRecord(w, drd);
             }
+            drd.Close();
 
             w.WriteEndElement();
         }
@@ -597,6 +598,7 @@ namespace DBUtils
             {
                 writeRecord(w, drd);
             }
+            drd.Close();
 
             w.WriteEndElement();
         }
@@ -617,6 +619,7 @@ namespace DBUtils
             {
                 writeRecord(w, drd);
             }
+            drd.Close();
 
             w.WriteEndElement();
         }
