@@ -13,7 +13,7 @@ namespace RenmeRia.Tests
             create table DBInfo(Version int NOT NULL DEFAULT 0); insert into DBInfo values(4);
             create table Devices(id uniqueidentifier PRIMARY KEY, Name nvarchar(50), Version int NOT NULL DEFAULT 0);
             create table DeviceAlternators(id uniqueidentifier, DeviceID uniqueidentifier);
-            create table DeviceActions(id uniqueidentifier, DeviceID uniqueidentifier, Name nvarchar(50));
+            create table DeviceActions(id uniqueidentifier, DeviceID uniqueidentifier, Name nvarchar(50), FontSize real);
             create table DeviceHotspots(id int, DeviceID uniqueidentifier, HotspotType int NOT NULL DEFAULT 0);
             create table DeviceMappings(id uniqueidentifier, DeviceID uniqueidentifier);
             create table CustomDeviceData(id uniqueidentifier PRIMARY KEY, DeviceID uniqueidentifier, DataType int, DataObject image);
@@ -79,7 +79,7 @@ namespace RenmeRia.Tests
 
             Device(template, devA, "A new", 2);
             Device(template, devB, "B", 1);
-            TestDb.Exec(template, "insert into DeviceActions values(@id, @d, 'act')", new SQLiteParameter("@id", Guid.NewGuid()), new SQLiteParameter("@d", devB));
+            TestDb.Exec(template, "insert into DeviceActions values(@id, @d, 'act', 10.5)", new SQLiteParameter("@id", Guid.NewGuid()), new SQLiteParameter("@d", devB));
             Profile(template, p1, devB, 1, 1);
             MasterProfile(template, m1, p1, 1);
 
@@ -89,8 +89,19 @@ namespace RenmeRia.Tests
             Profile(user, userProfile, devA, 0, 0);
             MasterProfile(user, m2, p2, 1);
 
-            DBUtils.DBUtils.UpdateUserDatabase(template, user);
+            // Where the decimal separator is a comma, as in Germany.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                DBUtils.DBUtils.UpdateUserDatabase(template, user);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
 
+            Assert.Equal(10.5, TestDb.Scalar(user, "select FontSize from DeviceActions where DeviceID = @id", new SQLiteParameter("@id", devB)));
             Assert.Equal("A new", TestDb.Scalar(user, "select Name from Devices where id = @id", new SQLiteParameter("@id", devA)));
             Assert.Equal(1L, Count(user, "select count(*) from DeviceActions where DeviceID = @id", devB));
             Assert.Equal(0L, Count(user, "select count(*) from Devices where id = @id", devC));

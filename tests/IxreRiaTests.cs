@@ -79,6 +79,21 @@ namespace RenmeRia.Tests
         }
 
         [Fact]
+        public void KeyInsertedWithItsPairIsPressedJustBeforeItIsReleasedAndCannotMovePastIt()
+        {
+            var list = new ActionList { new DelayAction(10), new DelayAction(20) };
+
+            list.InsertAction(new KeyboardAction(7, 0x04, false, "a", false), 0, true);
+            list.InsertAction(new KeyboardAction(7, 0x05, false, "b", false), 3, true);
+            list.InsertAction(new KeyboardAction(7, 0x06, false, "c", false), 99, true);
+
+            Assert.Equal(new[] { "+a", "-a", "delay", "+b", "-b", "delay", "+c", "-c" },
+                list.Select(a => a is KeyboardAction ? (((KeyboardAction)a).PressKey ? "+" : "-") + ((KeyboardAction)a).GenericName : "delay"));
+            Assert.Equal(new System.Drawing.Point(0, 0), list.AllowedActionPositions(0));
+            Assert.False(list.MoveActionToPosition(3, 4));
+        }
+
+        [Fact]
         public void CoverRomTranslatesKeysBothWays()
         {
             var rom = new byte[300];

@@ -23,6 +23,7 @@ namespace RenmeRia.Tests
         const string MouseID = "VID_1038&PID_1361";
         const string MouseDevice = @"USB\VID_1038&PID_1361&MI_00";
         const string OtherMouseDevice = @"USB\VID_1038&PID_1364";
+        internal const string NoVendorDevice = @"HID\ConvertedDevice";
 
         /// <summary>
         /// The tolerance MouseGestureDetector recognises with when no settings are given.
@@ -77,7 +78,7 @@ namespace RenmeRia.Tests
         {
             WithDevices(handles =>
             {
-                uint mouse = handles[0], other = handles[1];
+                uint mouse = handles[1], other = handles[2];
                 var wrapper = new DriverWrapper(Driver, MouseID);
                 var moved = new List<uint>();
                 wrapper.MeasureMouseMovement += (id, x, y, w) => moved.Add(id);
@@ -97,7 +98,7 @@ namespace RenmeRia.Tests
                 {
                     Driver.RemoveDevice(later);
                 }
-            }, MouseDevice, OtherMouseDevice);
+            }, NoVendorDevice, MouseDevice, OtherMouseDevice);
         }
 
         [Fact]

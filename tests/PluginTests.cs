@@ -63,7 +63,7 @@ namespace RenmeRia.Tests
                 var defaults = new WoW.MousePluginSettings();
                 sent = Feed(plugin, null, "WoWWirelessSetParams");
                 Assert.Equal(new object[] { defaults.CPI1, defaults.CPI2, defaults.LedIntensity, defaults.LedPulsation, defaults.PollingRate, defaults.LiftDistance, false }, sent);
-            }, WoWWirelessID);
+            }, MousePluginTests.NoVendorDevice, WoWWirelessID);
         }
 
         [Fact]

@@ -179,6 +179,7 @@ namespace RenmeRia.Tests
             var quieter = Array.ConvertAll(frame, v => v / 4);
 
             Assert.Equal(0, WaveMatch.CompareData(new List<double[]> { WaveMatch.FullProcessFrame(frame) }, new List<double[]> { WaveMatch.FullProcessFrame(quieter) }), 6);
+            Assert.DoesNotContain(WaveMatch.FullProcessFrame(new double[frame.Length]), double.IsNaN);
         }
 
         [Fact]
