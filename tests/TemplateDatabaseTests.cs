@@ -17,7 +17,7 @@ using WoW = WoWWirelessPlugin;
 namespace RenmeRia.Tests
 {
     /// <summary>
-    /// The template database the program ships as 011_IxreRia/Database/SS.sql, made into a file
+    /// The template database the program ships as IxreRia/Database/SS.sql, made into a file
     /// and read and synced through DBUtils as BLManager.PrepareDatabaseForUser does.
     /// </summary>
     public class TemplateDatabaseTests
