@@ -61,17 +61,19 @@ namespace MousePlugin
             return true;
         }
 
+        private EventHandler stateChange;
+
         public event EventHandler OnStateChange
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             add
             {
-                aa += value;
+                stateChange += value;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
-                aa -= value;
+                stateChange -= value;
             }
         }
         #endregion
@@ -86,8 +88,8 @@ namespace MousePlugin
             // raise OnStateChange.
             if (isChanging) return;
             edited = true;
-            if (aa != null)
-                aa(this, EventArgs.Empty);
+            if (stateChange != null)
+                stateChange(this, EventArgs.Empty);
             // Previews are refreshed later on the dispatcher so the handler returns before the
             // redraw.
             this.Dispatcher.BeginInvoke(new System.Action(() =>

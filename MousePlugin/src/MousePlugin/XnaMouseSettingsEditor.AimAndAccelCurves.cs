@@ -8,8 +8,6 @@ namespace MousePlugin
 {
     public partial class XnaMouseSettingsEditor : UserControl, ISSSettingsEditor
     {
-        private EventHandler aa;
-
         #region MakeExtaimData, MakeExtaccelData
 
         /// <summary>
