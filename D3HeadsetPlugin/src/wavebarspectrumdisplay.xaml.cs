@@ -90,8 +90,7 @@ namespace D3HeadsetPlugin.D3 {
             double val = 0;
             foreach (double v in values)
             {
-                double number = (double)v;
-                val += number;
+                val += v;
             }
             // An empty list gives a zero divide: NaN in double arithmetic, not an exception.
             double up = val / values.Count;

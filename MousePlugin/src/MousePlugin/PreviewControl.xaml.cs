@@ -95,10 +95,9 @@ namespace MousePlugin
             double sum = 0.0;
             foreach (double d in avgValues)
             {
-                double tmp = (double)d;
-                sum = sum + tmp;
+                sum = sum + d;
             }
-            return sum / ((double)avgValues.Count);
+            return sum / avgValues.Count;
         }
 
         /// <summary>

@@ -298,8 +298,7 @@ namespace SpeechRecognitonLib
 			foreach (double[] arr in pattern) {
 				length += arr.Length;
 				foreach (double value in arr) {
-					double val = (double)value;
-					total += val;
+					total += value;
 				}
 			}
 			// With no samples the length is 0 and the average is NaN.
@@ -324,8 +323,7 @@ namespace SpeechRecognitonLib
 		private static void WriteOutFrame(MemoryStream stream, double[] arr)
 		{
 			foreach (double item in arr) {
-				double val = (double)item;
-				short iVal = ConvertInt16WithBounds (val);
+				short iVal = ConvertInt16WithBounds (item);
 				byte[] outBuff = BitConverter.GetBytes (iVal);
 				stream.Write (outBuff, 0, outBuff.Length);
 			}
@@ -840,8 +838,7 @@ namespace SpeechRecognitonLib
 		{
 			double rms = 0;
 			foreach (double val in frame) {
-				double dVal = (double)val;
-				double pow = Math.Pow(dVal, 2);
+				double pow = Math.Pow(val, 2);
 				// Dividing each square by the length before summing gives the mean square without
 				// a separate pass; sqrt of that is the RMS.
 				double divided = pow / frame.Length;
@@ -855,9 +852,8 @@ namespace SpeechRecognitonLib
 		{
 			double max = 0;
 			foreach (double val in rms) {
-				double dVal = (double)val;
-				if (dVal > max) {
-					max = dVal;
+				if (val > max) {
+					max = val;
 				}
 			}
 			return max;

@@ -164,7 +164,6 @@ namespace DorviVio.ZScript.VoicePatterWrapper
             {
                 foreach (Delegate item in onReceiveData.GetInvocationList())
                 {
-                    var cast = (EventHandler<ReceiveDataEventArgs>)item;
                     ret++;
                 }
             }
