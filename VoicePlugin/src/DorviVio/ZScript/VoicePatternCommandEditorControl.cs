@@ -277,9 +277,9 @@ namespace DorviVio.ZScript
                     var outBuff = e.ToByteArr();
 
                     receivedData.Add(outBuff);
-                    // Keeps only the latest 100 buffers, so long recordings keep their tail and
-                    // drop the start.
-                    if (receivedData.Count > 100)
+                    // Keeps only the latest buffers, up to the longest pattern, so long recordings
+                    // keep their tail and drop the start.
+                    if (receivedData.Count > WaveMatch.maxPatternLenght)
                         receivedData.RemoveAt(0);
                 }));
         }
