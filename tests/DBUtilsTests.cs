@@ -73,7 +73,7 @@ namespace RenmeRia.Tests
         {
             Guid devA = Guid.NewGuid(), devB = Guid.NewGuid(), devC = Guid.NewGuid();
             Guid p1 = Guid.NewGuid(), p2 = Guid.NewGuid(), userProfile = Guid.NewGuid();
-            Guid m1 = Guid.NewGuid(), m2 = Guid.NewGuid();
+            Guid m1 = Guid.NewGuid(), m2 = Guid.NewGuid(), templateUserProfile = Guid.NewGuid(), templateUserSet = Guid.NewGuid();
             var template = TestDb.Create(Schema);
             var user = TestDb.Create(Schema);
 
@@ -82,6 +82,8 @@ namespace RenmeRia.Tests
             TestDb.Exec(template, "insert into DeviceActions values(@id, @d, 'act', 10.5)", new SQLiteParameter("@id", Guid.NewGuid()), new SQLiteParameter("@d", devB));
             Profile(template, p1, devB, 1, 1);
             MasterProfile(template, m1, p1, 1);
+            Profile(template, templateUserProfile, devB, 0, 1);
+            TestDb.Exec(template, "insert into MasterProfiles(id, Name, State, Version) values(@id, 'u', 0, 1)", new SQLiteParameter("@id", templateUserSet));
 
             Device(user, devA, "A old", 1);
             Device(user, devC, "C", 1);
@@ -110,6 +112,8 @@ namespace RenmeRia.Tests
             Assert.Equal(1L, Count(user, "select count(*) from Profiles where id = @id", userProfile));
             Assert.Equal(1L, Count(user, "select count(*) from MasterProfileProfiles where MasterProfileID = @id", m1));
             Assert.Equal(0L, Count(user, "select count(*) from MasterProfiles where id = @id", m2));
+            Assert.Equal(0L, Count(user, "select count(*) from Profiles where id = @id", templateUserProfile));
+            Assert.Equal(0L, Count(user, "select count(*) from MasterProfiles where id = @id", templateUserSet));
         }
 
         [Fact]

@@ -275,9 +275,7 @@ namespace DBUtils
                 w.WriteStartElement("root");
 
 
-                // AND binds tighter than OR in SQL, so "State = 1" groups only with the first run
-                // of version tests.
-                string sql = "select * from Profiles where State = 1 and " + whereClause + " or (" + whereClause2 + ")";
+                string sql = "select * from Profiles where State = 1 and (" + whereClause + " or (" + whereClause2 + "))";
                 DbDataReader drd = null;
                 try
                 {
@@ -450,7 +448,7 @@ namespace DBUtils
                 w.WriteStartElement("root");
 
 
-                string sql = "select * from MasterProfiles where State = 1 and " + whereClause + " or (" + whereClause2 + ")";
+                string sql = "select * from MasterProfiles where State = 1 and (" + whereClause + " or (" + whereClause2 + "))";
                 DbDataReader drd = null;
                 try
                 {
