@@ -59,6 +59,9 @@ namespace RenmeRia.Tests
 
                 object[] sent = Feed(plugin, new WoW.MousePluginSettings(2, 3, 12, 24, 4, 1), "WoWWirelessSetParams", true);
                 Assert.Equal(new object[] { 12u, 24u, 2u, 3u, 4u, 1u, true }, sent);
+                // The stored code 4 is 125 Hz, as the editor shows it; the default 1 is 1000 Hz.
+                Assert.Equal(125u, new WoW.MousePluginSettings(2, 3, 12, 24, 4, 1).GetPollingRateFromArrValues());
+                Assert.Equal(1000u, new WoW.MousePluginSettings().GetPollingRateFromArrValues());
 
                 var defaults = new WoW.MousePluginSettings();
                 sent = Feed(plugin, null, "WoWWirelessSetParams");

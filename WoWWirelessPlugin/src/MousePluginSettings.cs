@@ -14,8 +14,8 @@ namespace WoWWirelessPlugin
     public class MousePluginSettings : PluginSettings
     {
         /// <summary>
-        /// Both tables are indexed by pollingRate. For example, the default 1 reads 3 from this one
-        /// and 250 from the next.
+        /// Both tables are indexed by 4 - pollingRate, as the stored code 4 is 125 Hz. For example,
+        /// the default 1 reads 1 from this one and 1000 from the next.
         /// </summary>
         private static uint[] polligArr = { 4, 3, 2, 1 };
         private static uint[] polligValsArr = { 125, 250, 500, 1000 };
@@ -73,11 +73,11 @@ namespace WoWWirelessPlugin
 
         internal uint GetPollingRateFromArrValues()
         {
-            return polligValsArr[pollingRate];
+            return polligValsArr[polligArr.Length - pollingRate];
         }
         internal uint GetPollingRateFromArr()
         {
-            return polligArr[pollingRate];
+            return polligArr[polligArr.Length - pollingRate];
         }
     }
 }
