@@ -47,6 +47,7 @@ namespace RenmeRia.Tests
             Assert.Equal(macro.press.Select(a => a.GetType()), restored.press.Select(a => a.GetType()));
             Assert.Equal(macro.press.Select(a => a.MyType), restored.press.Select(a => a.MyType));
             Assert.True(restored.release.IsEqual(macro.release));
+            Assert.True(ActionAbstract.AreEqual(macro.press[1], restored.press[1]));
         }
 
         [Fact]

@@ -82,7 +82,7 @@ namespace IxreRia.Actions
 
         internal static bool AreEqual(ActionAbstract item1, ActionAbstract item2)
         {
-            if (item1 != item2)
+            if (!item1.Equals(item2))
                 return false;
             return true;
         }
