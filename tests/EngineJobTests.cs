@@ -172,6 +172,37 @@ namespace RenmeRia.Tests
         }
 
         [Fact]
+        public void KeyRecordedOnTheBoardIsKeptAsItsTranslation()
+        {
+            var recorder = new ExecutionEngineManagedWrapper();
+            Assert.True(recorder.ConnectToDriver());
+            uint board = Driver.AddDevice(@"USB\VID_1038&PID_1100");
+            uint oldBoard = Driver.AddDevice(@"USB\VID_1038&PID_1000");
+            try
+            {
+                // The board's hotkeys 144-155 raise the events 1001-1012; 155 is the record key.
+                uint lastEvent = 1000;
+                recorder.WriteLayerSwithingMappings(new DeviceCoverID("VID_1038&PID_1100"), ref lastEvent, new List<Mapping>());
+                List<FunctionKeyAction> recorded = null;
+                recorder.OnRecordStateChangeAction += (sender, e) => recorded = e.Recorded;
+                System.Action<uint> press = id => Engine.ExecuteActionList(new ActionList { new ExternalAction("", false) { Id = id } });
+
+                press(lastEvent);
+                press(1001);
+                // The older board sends its Mute key as keyboard key 120.
+                Driver.RaiseMesureKey(oldBoard, 7, 120, true, 0);
+                press(lastEvent);
+
+                Assert.Equal(234, ((Key)recorded.Single()).KeyNr);
+            }
+            finally
+            {
+                Driver.RemoveDevice(board);
+                Driver.RemoveDevice(oldBoard);
+            }
+        }
+
+        [Fact]
         public void MouseProfileIsStoredOneSlotLowerWithTheButtonSendingItsKey()
         {
             var mapping = new ProfileMapping { HID = new[] { 2 }, Page = 9 };

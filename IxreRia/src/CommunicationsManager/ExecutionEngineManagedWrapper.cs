@@ -786,7 +786,7 @@ namespace IxreRia.CommunicationsManager
                         recordedActions.Add(new ActionMemmory.Delay(Cap(ts.TotalMilliseconds)));
                     }
                     lastActionTime = newTime;
-                    recordedActions.Add(new ActionMemmory.Key(IsPress, (ushort)UsageID));
+                    recordedActions.Add(new ActionMemmory.Key(IsPress, (ushort)converted));
                 }
             }
             else if (currentRecordState != RecordState.None)
