@@ -1481,7 +1481,7 @@ namespace IxreRia.CommunicationsManager
             catch (ExecutionEngineException ex)
             {
                 Utilities.LogWriter.LogSystem(ex.ToString());
-                return null;
+                return new List<ConnectedDevice>();
             }
             var ret = new List<ConnectedDevice>();
             // The flag is reset on each enumeration, so it only describes the last scan.
