@@ -39,7 +39,7 @@ namespace IxreRia.CommunicationsManager
         private BLManager.Entities.StatisticsEvent MakeStatisticsEventItem(uint ID, uint UsagePage, uint UsageID, bool IsPress, uint ClickTime)
         {
             var name = MivoVex.HardcodedHIDNames.GetName(new MivoVex.KeyIdentified(UsagePage, UsageID));
-            ConnectedDevice conndev = FindDeviceHardwareByDriverHandleInCache(ID);
+            ConnectedDevice conndev = FindDeviceHardwareByDriverHandleInCache(ID) ?? new ConnectedDevice(ID, busDriver.GetHardwareID(ID));
             var sidID = new MivoVex.DeviceCoverID(conndev.HardwareID);
             if (zBoardCovers.ContainsKey(conndev.Handle))
                     sidID = new MivoVex.DeviceCoverID(new DeviceHID(conndev.HardwareID), (int)zBoardCovers[conndev.Handle]);
